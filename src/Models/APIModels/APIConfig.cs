@@ -1,0 +1,156 @@
+namespace selnetor.Models.APIModels;
+
+/// <summary>
+/// API配置静态类
+/// </summary>
+public static class APIConfig{
+    
+    /// <summary>
+    /// API基础URL
+    /// </summary>
+    public static readonly string BaseURL = "https://api.selnetor.example";
+    
+    /// <summary>
+    /// API基础URL，带结尾斜杠
+    /// </summary>
+    public static string BaseURLWithVersion => $"{BaseURL}/";
+    
+    /// <summary>
+    /// API接口端点
+    /// </summary>
+    public static class Endpoints
+    {
+        /// <summary>
+        /// 登录接口
+        /// </summary>
+        public static readonly string Login = $"{BaseURLWithVersion}auth/login";
+        
+        /// <summary>
+        /// 注册接口
+        /// </summary>
+        public static readonly string Register = $"{BaseURLWithVersion}auth/register";
+        
+        /// <summary>
+        /// 用户信息接口
+        /// </summary>
+        public static readonly string Profile = $"{BaseURLWithVersion}user/profile";
+
+        /// <summary>
+        /// 发送验证码接口
+        /// </summary>
+        public static readonly string SendVerificationCode = $"{BaseURLWithVersion}auth/sms/code";
+        
+        /// <summary>
+        /// 验证码登录接口
+        /// </summary>
+        public static readonly string VerifyCodeLogin = $"{BaseURLWithVersion}auth/login/sms";
+
+        /// <summary>
+        /// 获取用户信息
+        /// </summary>
+        public static readonly string MeV2 = $"{BaseURLWithVersion}auth/mev2";
+        
+        /// <summary>
+        /// 语音识别接口
+        /// </summary>
+        public static readonly string SpeechToText = $"{BaseURLWithVersion}speech/transcribe";
+        
+        /// <summary>
+        /// 文字转语音接口
+        /// </summary>
+        public static readonly string TextToSpeech = $"{BaseURLWithVersion}speech/synthesize";
+
+        /// <summary>
+        /// 语音识别接口
+        /// </summary>
+        public static readonly string QASRRecognize = $"{BaseURLWithVersion}qasr/recognize";
+
+        public static readonly string QASRRecognizeAssistant = $"{BaseURLWithVersion}qasr/recognize_assistant";
+
+          /// <summary>
+          /// 更新记录
+          /// </summary>
+        public static readonly string QASRUpdateRecord = $"{BaseURLWithVersion}qasr/recognize/update";
+
+        /// <summary>
+        /// 文本纠错接口
+        /// </summary>
+        public static readonly string AdjustText = $"{BaseURLWithVersion}qasr/adjust";
+        
+        /// <summary>
+        /// 文本改写接口
+        /// </summary>
+        public static readonly string RewriteText = $"{BaseURLWithVersion}qasr/rewrite";
+        
+        /// <summary>
+        /// 获取文本纠错词组接口
+        /// </summary>
+        public static readonly string TextCorrectionGroups = $"{BaseURLWithVersion}textcorrection/groups";
+        // Qasr
+        public static readonly string AddHotword = $"{BaseURLWithVersion}qasr/hotword";
+
+        /// <summary>
+        /// 删除热词
+        /// </summary>
+        public static readonly string DeleteHotword = $"{BaseURLWithVersion}qasr/hotword";
+
+        /// <summary>
+        /// 获取热词列表
+        /// </summary>
+        public static readonly string HotwordList = $"{BaseURLWithVersion}qasr/hotwordlist";
+
+        /// <summary>
+        /// 设置接口
+        /// </summary>
+        public static readonly string Settings = $"{BaseURLWithVersion}settings";
+
+       #region 反馈与应用
+        /// <summary>
+        /// 提交反馈接口
+        /// </summary>
+        public static readonly string Feedback = $"{BaseURLWithVersion}feedback";
+        
+        /// <summary>
+        /// 检查更新接口
+        /// </summary>
+        public static readonly string CheckUpdate = $"{BaseURLWithVersion}app/check";
+        #endregion
+    }
+    
+    /// <summary>
+    /// 请求头常量
+    /// </summary>
+    public static class Headers
+    {
+        /// <summary>
+        /// 内容类型
+        /// </summary>
+        public static readonly string ContentType = "application/json";
+        
+        /// <summary>
+        /// 授权头前缀
+        /// </summary>
+        public static readonly string Authorization = "Bearer ";
+        
+        /// <summary>
+        /// 多媒体表单内容类型
+        /// </summary>
+        public static readonly string MultipartFormData = "multipart/form-data";
+    }
+    
+    /// <summary>
+    /// 超时配置
+    /// </summary>
+    public static class TimeoutConfig
+    {
+        /// <summary>
+        /// 请求超时时间
+        /// </summary>
+        public static readonly TimeSpan RequestTimeout = TimeSpan.FromSeconds(30);
+        
+        /// <summary>
+        /// 资源超时时间
+        /// </summary>
+        public static readonly TimeSpan ResourceTimeout = TimeSpan.FromSeconds(60);
+    }
+}
