@@ -128,7 +128,7 @@ namespace selnetor.Core
                 // caller through the APIResponse fields, or as a ParsingError when it is not JSON.
                 // An empty body can yield null despite the non-null assertion.
                 APIResponse<TResponse>? apiResponse = JsonConvert.DeserializeObject<APIResponse<TResponse>>(responseJson!);
-                _logger?.LogInfo($"[Debug][APIClient][{debugTraceId}] 反序列化完成, apiResponseNull={apiResponse == null}, code={apiResponse?.Code.ToString() ?? "null"}, message='{apiResponse?.Message}', dataType={(apiResponse?.Data == null ? "null" : apiResponse.Data.GetType().FullName)}");
+                _logger?.LogInfo($"[Debug][APIClient][{debugTraceId}] 反序列化完成, apiResponseNull={apiResponse == null}, code={apiResponse?.Code.ToString() ?? "null"}, message='{apiResponse?.Message}', dataType={(apiResponse == null || apiResponse.Data == null ? "null" : apiResponse.Data.GetType().FullName)}");
 
                 return apiResponse!;
             }

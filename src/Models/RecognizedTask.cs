@@ -1,4 +1,3 @@
-using selnetor.Models.ASRModels;
 using Selnetor.WPF.Views;
 
 namespace selnetor.Models

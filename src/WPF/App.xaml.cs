@@ -6,7 +6,6 @@ using System.Windows.Threading;
 
 using selnetor.Core;
 using selnetor.Core.ConfigManager;
-using selnetor.Core.HistoryManager;
 using selnetor.Core.LocalASR;
 using selnetor.Models.ConfigModels;
 using selnetor.Utils.Logger;

@@ -3,7 +3,6 @@ using selnetor.Models;
 using selnetor.Models.APIModels;
 using Selnetor.WPF.Views;
 using Selnetor.WPF.Properties;
-using selnetor.Models.ASRModels;
 using static System.Net.Mime.MediaTypeNames;
 
 namespace selnetor.Core.ConfigManager

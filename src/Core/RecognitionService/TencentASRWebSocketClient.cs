@@ -372,11 +372,11 @@ namespace selnetor.Core.RecognitionService
                 }
                 else if (response.Sentences != null)
                 {
-                    // SentenceType 0 is mapped to SliceFinal and any other value to FinalResult.
+                    // A v2 sentence of either SentenceType carries finished text, so it ends its segment.
                     var result = new TencentASRResult
                     {
                         Index = response.Sentences.SentenceId,
-                        SliceType = response.Sentences.SentenceType == 0 ? TencentASRResultType.SliceFinal : TencentASRResultType.FinalResult,
+                        SliceType = TencentASRResultType.SegmentEnd,
                         VoiceTextStr = response.Sentences.ActualText,
                         StartTime = response.Sentences.StartTime,
                         EndTime = response.Sentences.EndTime

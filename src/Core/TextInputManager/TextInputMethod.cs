@@ -1,6 +1,5 @@
 using NAudio.CoreAudioApi;
 using selnetor.Core.ConfigManager;
-using static selnetor.Core.ConfigManager.AppConfig;
 
 namespace selnetor.Core.TextInputManager
 {

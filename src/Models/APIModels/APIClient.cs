@@ -4,8 +4,6 @@ using System.Text.Json.Nodes;
 using System.Web;
 using Newtonsoft.Json;
 using selnetor.Core.ConfigManager;
-using selnetor.Models.AIModels;
-using selnetor.Models.TranscriptionModels;
 
 namespace selnetor.Models.APIModels
 {

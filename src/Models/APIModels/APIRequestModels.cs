@@ -143,7 +143,7 @@ public class HotwordResponse
     /// <summary>
     /// 热词列表
     /// </summary>
-    public List<HotwordItem> Hotwords { get; set; }
+    public List<Hotword> Hotwords { get; set; }
     
     /// <summary>
     /// 错误信息

@@ -194,3 +194,34 @@ public class RecognizeAudioAssistantRequest
         OverOver = overOver;
     }
 }
+
+/// <summary>
+/// 语音识别响应（qasr/recognize 的 data）
+/// </summary>
+public class RecognizeAudioFileResponse
+{
+    /// <summary>
+    /// 识别记录ID
+    /// </summary>
+    [JsonProperty("id")]
+    public string? Id { get; set; }
+
+    /// <summary>
+    /// 识别文本
+    /// </summary>
+    [JsonProperty("text")]
+    public string? Text { get; set; }
+
+    /// <summary>
+    /// 是否在输入后按下结束键
+    /// </summary>
+    [JsonProperty("over_over")]
+    public bool? OverOver { get; set; }
+}
+
+/// <summary>
+/// 语音识别响应（助手模式，qasr/recognize_assistant 的 data）
+/// </summary>
+public class RecognizeAudioAssistantResponse : RecognizeAudioFileResponse
+{
+}

@@ -161,4 +161,54 @@ namespace selnetor.Models.ConfigModels
         /// </summary>
         public string Theme { get; set; } = "Light";
     }
+    
+    /// <summary>
+    /// 音频配置
+    /// </summary>
+    public class AudioConfig
+    {
+    }
+    
+    /// <summary>
+    /// 识别配置
+    /// </summary>
+    public class RecognitionConfig
+    {
+    }
+    
+    /// <summary>
+    /// 语言项
+    /// </summary>
+    public class LanguageItem
+    {
+        /// <summary>
+        /// 语言代码
+        /// </summary>
+        public string Code { get; set; } = string.Empty;
+        
+        /// <summary>
+        /// 显示名称
+        /// </summary>
+        public string Title { get; set; } = string.Empty;
+        
+        /// <summary>
+        /// 图标
+        /// </summary>
+        public string Icon { get; set; } = string.Empty;
+        
+        /// <summary>
+        /// 描述
+        /// </summary>
+        public string Description { get; set; } = string.Empty;
+        
+        /// <summary>
+        /// 菜单动作
+        /// </summary>
+        public string Action { get; set; } = string.Empty;
+        
+        /// <summary>
+        /// 之后是否显示分隔线
+        /// </summary>
+        public bool SeparatorAfter { get; set; }
+    }
 }

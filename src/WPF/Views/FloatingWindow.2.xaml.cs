@@ -7,7 +7,6 @@ using selnetor;
 using selnetor.Core;
 using selnetor.Core.AudioManager;
 using selnetor.Core.ConfigManager;
-using selnetor.Core.RealtimeSpeechProcessor;
 using Selnetor.WPF.Controls;
 using Selnetor.WPF.Properties;
 
