@@ -77,7 +77,7 @@ namespace selnetor.Core.LocalASR
         /// </summary>
         public bool IsModelAvailable()
         {
-            string modelId = ConfigManager.ConfigManager.Shared.GetString("local_asr_model_id", "sensevoice");
+            string modelId = ConfigManager.ConfigManager.Shared.GetString(ConfigManager.ConfigManager.SettingsKeys.LocalASR.LOCAL_MODEL_ID, "sensevoice");
             return AvailableModelsManager.Shared.IsModelDownloaded(modelId);
         }
         
@@ -219,7 +219,7 @@ namespace selnetor.Core.LocalASR
         {
             try
             {
-                string modelId = ConfigManager.ConfigManager.Shared.GetString("local_asr_model_id", "sensevoice");
+                string modelId = ConfigManager.ConfigManager.Shared.GetString(ConfigManager.ConfigManager.SettingsKeys.LocalASR.LOCAL_MODEL_ID, "sensevoice");
                 // The id is recorded before the files load, so it stays set even if loading fails.
                 _currentModelId = modelId;
                 

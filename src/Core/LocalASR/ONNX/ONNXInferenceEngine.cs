@@ -377,9 +377,10 @@ namespace selnetor.Core.LocalASR.ONNX
 
                     var tokens = new List<int>(sequenceLength);
 
-                    // Greedy decoding: each time step keeps the index of its largest logit. The
-                    // result keeps blanks and repeats; the decoder only drops tokens written in
-                    // angle brackets.
+                    // Greedy CTC decoding: each time step takes the index of its largest logit,
+                    // and a step repeating the previous step's index is dropped, so repeats
+                    // collapse before the decoder drops blanks (tokens written in angle brackets).
+                    int previousToken = -1;
                     for (int i = 0; i < sequenceLength; i++)
                     {
                         // Starting at float.MinValue means a row of NaNs never sets maxToken, so
@@ -398,10 +399,11 @@ namespace selnetor.Core.LocalASR.ONNX
                             }
                         }
 
-                        if (maxToken != -1)
+                        if (maxToken != -1 && maxToken != previousToken)
                         {
                             tokens.Add(maxToken);
                         }
+                        previousToken = maxToken;
                     }
 
                     tokenIds = tokens.ToArray();
