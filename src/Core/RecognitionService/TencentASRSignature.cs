@@ -18,6 +18,14 @@ namespace selnetor.Core.RecognitionService
         private static readonly ILogger _logger = LoggerFactory.GetLogger("TencentASRSignature");
 
         /// <summary>
+        /// 服务地址（协议、主机、端口）；设置环境变量 SELNETOR_ASR_URL 时替换默认地址
+        /// </summary>
+        private static string ServiceUrl =>
+            Environment.GetEnvironmentVariable("SELNETOR_ASR_URL") is { Length: > 0 } url
+                ? url.TrimEnd('/')
+                : "wss://asr.cloud.tencent.com";
+
+        /// <summary>
         /// 生成签名参数
         /// </summary>
         public static Dictionary<string, string> GenerateSignatureParams(TencentASRConfig config, string voiceId)
@@ -73,7 +81,7 @@ namespace selnetor.Core.RecognitionService
             
             // Host and path must match those in BuildSignatureString, or the signature covers a
             // different string.
-            var url = $"wss://asr.cloud.tencent.com/asr/v2/{config.AppId}?{queryString}";
+            var url = $"{ServiceUrl}/asr/v2/{config.AppId}?{queryString}";
             return new Uri(url);
         }
 
@@ -192,7 +200,8 @@ namespace selnetor.Core.RecognitionService
             var sortedParams = parameters.OrderBy(kvp => kvp.Key);
             var paramString = string.Join("&", sortedParams.Select(kvp => $"{kvp.Key}={kvp.Value}"));
             
-            var host = "asr.cloud.tencent.com";
+            // host[:port] as the URL names it
+            var host = new Uri(ServiceUrl).Authority;
             var path = $"/asr/v2/{config.AppId}";
             // No scheme is included: host, path, '?' and the sorted parameters.
             var signatureString = $"{host}{path}?{paramString}";

@@ -49,6 +49,10 @@ namespace selnetor.Core.RecognitionService
         /// </summary>
         private DateTime _lastMessageTime = DateTime.Now;
         private bool _disposed;
+        /// <summary>
+        /// 收到 final=1 或错误码后置位：此后服务端关闭连接即会话结束，不重连
+        /// </summary>
+        private bool _sessionEnded;
 
         /// <summary>
         /// 连接状态变更事件
@@ -137,6 +141,7 @@ namespace selnetor.Core.RecognitionService
                 _webSocket = new ClientWebSocket();
                 _cancellationTokenSource?.Dispose();
                 _cancellationTokenSource = new CancellationTokenSource();
+                _sessionEnded = false;
 
                 var uri = BuildWebSocketUrl();
                 Logger.LogDebug($"连接ASR服务: {uri.GetLeftPart(UriPartial.Path)}");
@@ -322,11 +327,20 @@ namespace selnetor.Core.RecognitionService
             finally
             {
                 // Any exit other than an explicit disconnect, such as a server close, a receive
-                // error or a disposed socket, schedules a reconnect.
+                // error or a disposed socket, schedules a reconnect, unless the session already
+                // ended with the final result or an error: then the close ends the session.
                 if (ConnectionState != TencentASRConnectionState.Disconnected)
                 {
                     ConnectionState = TencentASRConnectionState.Disconnected;
-                    _ = Task.Run(AutoReconnect);
+                    if (_sessionEnded)
+                    {
+                        _heartbeatTimer?.Dispose();
+                        _heartbeatTimer = null;
+                    }
+                    else
+                    {
+                        _ = Task.Run(AutoReconnect);
+                    }
                 }
             }
         }
@@ -344,15 +358,16 @@ namespace selnetor.Core.RecognitionService
 
                 var response = JsonConvert.DeserializeObject<TencentASRResponse>(message);
 
-                // Codes below zero are marked fatal and positive codes are not; an error message
-                // carries no result and does not move the state to Ready.
+                // Any non-zero code is fatal and ends the session; an error message carries no
+                // result and does not move the state to Ready.
                 if (response.Code != 0)
                 {
+                    _sessionEnded = true;
                     var error = new TencentASRError
                     {
                         Code = response.Code,
                         Message = response.Message,
-                        IsFatal = response.Code < 0
+                        IsFatal = true
                     };
                     OnError(error);
                     return;
@@ -391,6 +406,7 @@ namespace selnetor.Core.RecognitionService
                 // seen the last text before it.
                 if (response.IsFinal)
                 {
+                    _sessionEnded = true;
                     Logger.LogDebug("收到最终结果标志，触发 RecognitionCompleted 事件");
                     RecognitionCompleted?.Invoke(this, true);
                 }
