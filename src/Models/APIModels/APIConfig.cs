@@ -6,9 +6,9 @@ namespace selnetor.Models.APIModels;
 public static class APIConfig{
     
     /// <summary>
-    /// API基础URL
+    /// API基础URL（设置了环境变量 SELNETOR_API_URL 时以它为准）
     /// </summary>
-    public static readonly string BaseURL = "https://api.selnetor.example";
+    public static readonly string BaseURL = Environment.GetEnvironmentVariable("SELNETOR_API_URL") is { Length: > 0 } url ? url.TrimEnd('/') : "https://api.selnetor.example";
     
     /// <summary>
     /// API基础URL，带结尾斜杠

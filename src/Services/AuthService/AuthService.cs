@@ -191,6 +191,16 @@ namespace selnetor.Services.AuthService
                         _configManager.SetValue("/user/last_login_time", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
                         
                         IsLoggedIn = true;
+
+                        // 登录后通过 mev2 接口填充 CurrentUser（含会员状态）；失败只记日志，不影响登录结果
+                        try
+                        {
+                            await GetUserInfoV2Async();
+                        }
+                        catch (APIResponseException ex)
+                        {
+                            _logger.LogError("登录后获取用户信息失败: " + ex.Message);
+                        }
                     }
                     
                     return response.Data;
@@ -314,7 +324,7 @@ namespace selnetor.Services.AuthService
                 if (response.Success)
                 {
                     _logger.LogInfo("获取用户信息V2成功");
-                    // Within this class, only this method and Login assign CurrentUser.
+                    // Within this class, only this method, Login and Logout assign CurrentUser.
                     CurrentUser = response.Data;
                     return response.Data;
                 }
@@ -355,6 +365,7 @@ namespace selnetor.Services.AuthService
             // the running client from sending one.
             _configManager.ClearUserSettings();
             _apiClient.SetJWTToken(null);
+            CurrentUser = null;
             _logger.LogInfo("用户已登出");
         }
     }
