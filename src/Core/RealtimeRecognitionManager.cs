@@ -497,10 +497,10 @@ namespace selnetor.Core
                 // 增加输入延迟，确保识别结果完全显示后再输入
                 await Task.Delay(100);
 
-                // TextInputMethod.None is the only value treated as failure.
+                // TextInputMethod.Unknown is the only value treated as failure.
                 var (inputMethod, targetAppInfo) = await _textInputManager.InputTextWithRetryAsync(text, 3, 200);
 
-                if (inputMethod != TextInputMethod.None)
+                if (inputMethod != TextInputMethod.Unknown)
                 {
                     _logger.LogInfo($"文本输入成功，使用方法: {inputMethod}");
                     // Prefers the app the input manager reports over the one read before

@@ -11,22 +11,39 @@ using System.Windows.Interop;
 using System.Windows.Shapes;
 using System.Windows.Threading;
 using System.Runtime.InteropServices;
+using System.Runtime.CompilerServices;
+using selnetor;
+using selnetor.Core;
 using selnetor.Core.ConfigManager;
 using selnetor.Core.AudioManager;
 using selnetor.Utils.Logger;
+using Selnetor.WPF.Controls;
+using Selnetor.WPF.Properties;
 
 namespace Selnetor.WPF.Views
 {
     /// <summary>
-    /// 悬浮窗状态枚举
+    /// The explicit int values suggest these may be stored as numbers, so renumbering could change
+    /// how saved values are read.
     /// </summary>
-    public enum FloatingWindowState
+    public enum WindowSize : int
     {
-        Small,          // 小状态，隐藏
-        Recording,      // 录音状态，显示小波形
-        RealtimeRecognizing, // 流式识别状态，显示大窗口+实时文字
-        Recognizing,    // 传统识别中，显示动画
-        Finished        // 识别完成
+        Small = 0,
+        Large = 1
+    }
+
+    /// <summary>
+    /// 悬浮窗状态枚举
+    /// States are numbered in the order of a recording session; keep the numbers stable if they are
+    /// stored or compared.
+    /// </summary>
+    public enum FloatingWindowState : int
+    {
+        Small = 0,          // 小状态，隐藏
+        Recording = 1,      // 录音状态，显示小波形
+        RealtimeRecognizing = 2, // 流式识别状态，显示大窗口+实时文字
+        Recognizing = 3,    // 传统识别中，显示动画
+        Finished = 4        // 识别完成
     }
 
     /// <summary>
