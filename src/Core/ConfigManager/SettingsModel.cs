@@ -726,6 +726,9 @@ namespace selnetor.Core.ConfigManager
             // 本地ASR设置
             UseLocalASR = manager.GetValue<bool>("/selnetor/local_asr/enabled", false);
             LocalModelId = manager.GetValue<string>("/selnetor/local_asr/model_id", "sensevoice");
+
+            // 界面设置
+            MinimizeToTray = manager.GetValue<bool>("/selnetor/ui/minimize_to_tray", true);
         }
 
         /// <summary>
@@ -760,6 +763,9 @@ namespace selnetor.Core.ConfigManager
             // 本地ASR设置
             manager.SetValue("/selnetor/local_asr/enabled", (object)UseLocalASR);
             manager.SetValue("/selnetor/local_asr/model_id", LocalModelId);
+
+            // 界面设置
+            manager.SetValue("/selnetor/ui/minimize_to_tray", (object)MinimizeToTray);
         }
 
         /// <summary>
