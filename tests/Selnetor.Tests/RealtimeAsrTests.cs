@@ -1,10 +1,8 @@
-using System.Reflection;
 using NAudio.Wave;
 using selnetor.Core.AudioManager;
 using selnetor.Core.ConfigManager;
 using selnetor.Core.RecognitionService;
 using selnetor.Models;
-using selnetor.Models.APIModels;
 using selnetor.Services.HotwordService;
 using Xunit;
 using static selnetor.Models.TencentASRConnectionState;
@@ -87,12 +85,11 @@ namespace Selnetor.Tests
         [Fact]
         public async Task CachedHotwordsAreSignedAndSent()
         {
-            var field = typeof(HotwordService).GetField("_cachedHotwords", BindingFlags.NonPublic | BindingFlags.Instance)!;
-            var saved = field.GetValue(HotwordService.Shared);
-            field.SetValue(HotwordService.Shared, new List<Hotword>
-            {
-                new() { Text = "腕表", Weight = 5 }, new() { Text = "a|b", Weight = 3 }, new() { Text = "Selnetor", Weight = 20 }
-            });
+            using var session = await new StubSession().LoginAsync();
+            var hotwords = HotwordService.Shared;
+            await hotwords.GetHotwordListAsync(); // 新用户：缓存随之清空
+            await hotwords.AddHotwordAsync("腕表", 5);
+            await hotwords.AddHotwordAsync("Selnetor", 8);
             try
             {
                 using var client = new TencentASRWebSocketClient(ProgramConfig());
@@ -102,12 +99,13 @@ namespace Selnetor.Tests
 
                 using var http = new HttpClient();
                 var url = Env("SELNETOR_ASR_URL").Replace("ws://", "http://") + "/_stub/asr/hotword_list";
-                Assert.Equal("腕表|5,Selnetor|11", await http.GetStringAsync(url));
+                Assert.Equal("腕表|5,Selnetor|8", await http.GetStringAsync(url));
                 await client.DisconnectAsync();
             }
             finally
             {
-                field.SetValue(HotwordService.Shared, saved);
+                await hotwords.DeleteHotwordAsync("腕表", 5);
+                await hotwords.DeleteHotwordAsync("Selnetor", 8);
             }
         }
 
