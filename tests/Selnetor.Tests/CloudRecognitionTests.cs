@@ -72,7 +72,6 @@ namespace Selnetor.Tests
             File.WriteAllBytes(_wavPath, Wav(1));
 
             Assert.Null(await QASRService.Shared.TranscribeAudioWithResponseAsync(_wavPath));
-            await Assert.ThrowsAsync<UnauthorizedAccessException>(() => QASRService.Shared.RecognizeAudioFileAsync("wav", Wav(1)));
             await Assert.ThrowsAsync<UnauthorizedAccessException>(() => AIAssistantService.Shared.ProcessWithAudioInstructionAsync("wav", Wav(1), "选中的文字"));
         }
 

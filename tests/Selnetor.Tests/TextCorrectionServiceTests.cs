@@ -46,10 +46,9 @@ namespace Selnetor.Tests
         }
 
         [Theory]
-        [InlineData("code.exe", null, "编辑器")]                      // app id，忽略大小写
         [InlineData("Code", null, "编辑器")]                          // 去掉 .exe 后的规范化 id
         [InlineData("unknown.exe", "Visual Studio Code", "编辑器")]   // 显示名
-        [InlineData("WeChat.exe", "Visual Studio Code", "聊天")]      // id 优先于显示名
+        [InlineData("wechat.exe", "Visual Studio Code", "聊天")]      // app id（忽略大小写）优先于显示名
         [InlineData("other.exe", "其他", null)]
         public async Task MatchGroupForApp(string? appId, string? appName, string? expected)
         {
