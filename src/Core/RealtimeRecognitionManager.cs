@@ -67,6 +67,16 @@ namespace selnetor.Core
             // before that, they end in their catch blocks and report failure.
             try
             {
+                // 每次按键都换新服务：先退订旧服务，它稍后的 Idle/错误事件不得重置新会话
+                if (_realtimeService != null)
+                {
+                    _realtimeService.StateChanged -= OnStateChanged;
+                    _realtimeService.PartialResultReceived -= OnPartialResultReceived;
+                    _realtimeService.FinalResultReceived -= OnFinalResultReceived;
+                    _realtimeService.RecognitionCompleted -= OnRecognitionCompleted;
+                    _realtimeService.ErrorOccurred -= OnErrorOccurred;
+                }
+
                 // If this throws, the exception is only logged and the service stays null, so
                 // every later start fails and plays the failure sound.
                 _realtimeService = new selnetor.Core.RecognitionService.RealtimeASRService(config);

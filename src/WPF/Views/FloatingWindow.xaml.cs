@@ -402,6 +402,7 @@ namespace Selnetor.WPF.Views
                 Interval = TimeSpan.FromSeconds(2)
             };
             visibilityTimer.Tick += VisibilityTimer_Tick;
+            visibilityTimer.Start();
         }
 
         /// <summary>
