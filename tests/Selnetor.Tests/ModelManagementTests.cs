@@ -5,6 +5,7 @@ using Selnetor.WPF.ViewModels;
 using Xunit;
 using ConfigManager = selnetor.Core.ConfigManager.ConfigManager;
 using Keys = selnetor.Core.ConfigManager.ConfigManager.SettingsKeys.LocalASR;
+using SettingsService = selnetor.Core.ConfigManager.SettingsService;
 
 namespace Selnetor.Tests
 {
@@ -86,6 +87,7 @@ namespace Selnetor.Tests
             string root = Path.Combine(Path.GetTempPath(), "selnetor-models-" + Guid.NewGuid().ToString("N"));
             using var modelPath = LocalAsrTestData.Setting(Keys.LOCAL_MODEL_PATH, root);
             using var modelId = LocalAsrTestData.Setting(Keys.LOCAL_MODEL_ID, "another-model");
+            SettingsService.Shared.CurrentSettings.LocalModelId = "another-model";
             try
             {
                 foreach (var file in files)
@@ -112,6 +114,7 @@ namespace Selnetor.Tests
                 Assert.True(vm.UseModelCommand.CanExecute(item));
                 vm.UseModelCommand.Execute(item);
                 Assert.Equal("sensevoice", ConfigManager.Shared.GetString(Keys.LOCAL_MODEL_ID));
+                Assert.Equal("sensevoice", SettingsService.Shared.CurrentSettings.LocalModelId);
                 Assert.True(item.IsCurrent);
 
                 vm.DeleteCommand.Execute(item);

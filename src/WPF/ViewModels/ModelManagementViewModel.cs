@@ -172,6 +172,8 @@ namespace Selnetor.WPF.ViewModels
             if (item == null) return;
 
             ConfigManager.Shared.SetString(ConfigManager.SettingsKeys.LocalASR.LOCAL_MODEL_ID, item.Model.Id);
+            // 设置面板保存时会把 CurrentSettings.LocalModelId 写回配置，需同步，否则选择被覆盖
+            SettingsService.Shared.CurrentSettings.LocalModelId = item.Model.Id;
             string? loadedModelId = LocalASRService.Shared.GetCurrentModelId();
             if (loadedModelId != null && loadedModelId != item.Model.Id)
             {
