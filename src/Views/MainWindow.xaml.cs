@@ -31,8 +31,9 @@ namespace Selnetor.WPF.Views
         public MainWindow()
         {
             InitializeComponent();
-            DataContext = SettingsService.Shared.CurrentSettings;
+            // 先给出语言列表，再绑定设置，已保存的输出语言才能在列表中选中
             OutputLanguageComboBox.ItemsSource = LanguageConfigManager.GetAllLanguages();
+            DataContext = SettingsService.Shared.CurrentSettings;
             LoadTencentCloudSettings();
 
             // 窗口隐藏时也要有句柄，热键服务才能立即注册消息处理
