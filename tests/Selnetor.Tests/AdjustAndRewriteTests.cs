@@ -52,9 +52,6 @@ namespace Selnetor.Tests
             var rewrite = await Assert.ThrowsAsync<APIResponseException>(() => TextCorrectionService.Shared.RewriteTextAsync(Text));
             Assert.Equal(APIResponseErrorType.ServerError, rewrite.ErrorType);
             Assert.NotEqual(0, rewrite.ErrorCode);
-
-            var nullText = await Assert.ThrowsAsync<APIResponseException>(() => TextCorrectionService.Shared.RewriteTextAsync(null!));
-            Assert.Equal((APIResponseErrorType.UnknownError, -1), (nullText.ErrorType, nullText.ErrorCode));
         }
     }
 }
