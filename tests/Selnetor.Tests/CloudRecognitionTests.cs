@@ -37,16 +37,7 @@ namespace Selnetor.Tests
         /// <summary>
         /// 16 kHz 单声道 16 位 WAV（静音），时长 seconds 秒
         /// </summary>
-        private static byte[] Wav(double seconds)
-        {
-            int dataLength = (int)(16000 * seconds) * 2;
-            using var ms = new MemoryStream();
-            using var w = new BinaryWriter(ms);
-            w.Write("RIFF"u8); w.Write(36 + dataLength); w.Write("WAVEfmt "u8);
-            w.Write(16); w.Write((short)1); w.Write((short)1); w.Write(16000); w.Write(32000); w.Write((short)2); w.Write((short)16);
-            w.Write("data"u8); w.Write(dataLength); w.Write(new byte[dataLength]);
-            return ms.ToArray();
-        }
+        private static byte[] Wav(double seconds) => LocalAsrTestData.Wav(16000, 1, seconds, (_, _) => 0);
 
         [Theory]
         [InlineData(true)]
