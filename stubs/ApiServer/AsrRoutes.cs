@@ -16,6 +16,8 @@ public static class AsrRoutes
 
     // 仅供测试：最近一次通过签名校验的会话所带的 hotword_list
     private static string _lastHotwordList = "";
+    // 仅供测试：下一次握手（HTTP 101 应答）推迟的毫秒数，模拟就绪较慢的连接
+    private static int _holdHandshakeMs;
 
     /// <summary>
     /// 注册实时识别路由
@@ -27,6 +29,7 @@ public static class AsrRoutes
         var secretKey = app.Configuration["SELNETOR_STUB_ASR_SECRET_KEY"] ?? "stub-secret-key";
 
         app.MapGet("/_stub/asr/hotword_list", () => _lastHotwordList);
+        app.MapPost("/_stub/asr/hold_handshake/{ms:int}", (int ms) => _holdHandshakeMs = ms);
 
         app.Map("/asr/v2/{appId}", async (HttpContext ctx, string appId) =>
         {
@@ -39,6 +42,7 @@ public static class AsrRoutes
                 Encoding.UTF8.GetBytes($"{ctx.Request.Host.Value}{ctx.Request.Path.Value}?{signed}")));
             string voiceId = q["voice_id"].ToString();
 
+            await Task.Delay(Interlocked.Exchange(ref _holdHandshakeMs, 0));
             using var ws = await ctx.WebSockets.AcceptWebSocketAsync();
             string? error = q["secretid"] != secretId || q["signature"] != expected ? "鉴权失败：签名不匹配"
                 : !long.TryParse(q["expired"], out var expired) || expired < DateTimeOffset.UtcNow.ToUnixTimeSeconds() ? "鉴权失败：签名已过期"

@@ -134,6 +134,31 @@ namespace Selnetor.Tests
                 RealtimeRecognitionState.Completed, RealtimeRecognitionState.Idle }, states);
         }
 
+        [Fact]
+        public async Task AudioHeldDuringASlowConnectIsSentInRecordingOrderBeforeTheEndMarker()
+        {
+            using (var http = new HttpClient())
+            {
+                var url = Env("SELNETOR_ASR_URL").Replace("ws://", "http://") + "/_stub/asr/hold_handshake/800";
+                (await http.PostAsync(url, null)).EnsureSuccessStatusCode();
+            }
+            using var service = new RealtimeASRService(ProgramConfig());
+            var completed = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+            service.RecognitionCompleted += (_, text) => completed.TrySetResult(text);
+
+            var start = service.StartRealtimeRecognitionAsync();
+            // 两句话每 50 ms 交出一块，在连接就绪后不久说完并松开：此时缓存还没发完
+            foreach (var chunk in SpeechPcm((200, false), (200, true), (500, false), (800, true), (200, false)))
+            {
+                AudioRecorder.Shared.AudioSamplesReceived?.Invoke(chunk);
+                await Task.Delay(50);
+            }
+            Assert.True(await service.StopRealtimeRecognitionAsync());
+            Assert.True(await start);
+
+            Assert.Equal("语音200毫秒语音800毫秒", await completed.Task.WaitAsync(Timeout));
+        }
+
         /// <summary>
         /// 与 WpfHotkeyService 一样从配置读出凭证
         /// </summary>
@@ -148,14 +173,15 @@ namespace Selnetor.Tests
             Environment.GetEnvironmentVariable(name) ?? throw new InvalidOperationException($"{name} 未设置，请用 .ci/run 运行");
 
         /// <summary>
-        /// 写一个 16 kHz 单声道 WAV（0.6 s 与 1 s 的音调，中间 0.7 s 静音），读回 100 ms 一块的 PCM
+        /// 写一个 16 kHz 单声道 WAV（默认 0.6 s 与 1 s 的音调，中间 0.7 s 静音），读回 100 ms 一块的 PCM
         /// </summary>
-        private static List<byte[]> SpeechPcm()
+        private static List<byte[]> SpeechPcm(params (int Ms, bool Tone)[] parts)
         {
             var path = Path.Combine(Path.GetTempPath(), $"selnetor-asr-{Guid.NewGuid():N}.wav");
             using (var writer = new WaveFileWriter(path, new WaveFormat(16000, 16, 1)))
             {
-                foreach (var (ms, tone) in new[] { (200, false), (600, true), (700, false), (1000, true), (200, false) })
+                if (parts.Length == 0) parts = new[] { (200, false), (600, true), (700, false), (1000, true), (200, false) };
+                foreach (var (ms, tone) in parts)
                 {
                     for (int i = 0; i < ms * 16; i++)
                         writer.WriteSample(tone ? (float)(0.3 * Math.Sin(2 * Math.PI * 440 * i / 16000.0)) : 0f);

@@ -192,17 +192,11 @@ namespace selnetor.Core.RecognitionService
                 // 4. 发送缓存的音频数据
                 await FlushAudioCache();
 
-                // Recognizing here means StopRealtimeRecognitionAsync ran during the connect. It
-                // skipped the end marker while disconnected, and it already armed the completion
-                // timer.
+                // Recognizing here means StopRealtimeRecognitionAsync ran during the connect or the
+                // flush. It waits for the flush and sends the end marker itself, once.
                 if (CurrentState == RealtimeRecognitionState.Recognizing)
                 {
-                    // 连接建立前已停止录音，补发结束标记
-                    Logger.LogDebug("连接成功时发现已停止录音，发送结束标记");
-                    if (_webSocketClient?.IsConnected == true)
-                    {
-                        await _webSocketClient.SendEndMarkerAsync();
-                    }
+                    Logger.LogDebug("连接成功时发现已停止录音，结束标记由停止流程在缓存发完后发送");
                 }
                 else
                 {
@@ -244,6 +238,12 @@ namespace selnetor.Core.RecognitionService
 
                 // 停止录音
                 await StopRecordingAsync();
+
+                // 等缓存的音频按录音顺序发完（连接中停止时也等连接结束），结束标记才跟在最后一块之后
+                while (Volatile.Read(ref _isCachingAudio) && CurrentState == RealtimeRecognitionState.Recognizing)
+                {
+                    await Task.Delay(AudioChunkIntervalMs);
+                }
 
                 // 发送结束标识
                 if (_webSocketClient?.IsConnected == true)
@@ -358,38 +358,36 @@ namespace selnetor.Core.RecognitionService
         /// </summary>
         private async Task FlushAudioCache()
         {
-            // 停止缓存模式
-            lock (_cacheLock)
+            int sent = 0;
+            while (true)
             {
-                // Once this is false, new chunks bypass the queue, so the drain below takes only
-                // chunks received up to this point.
-                _isCachingAudio = false;
-            }
-
-            // 先把缓存数据复制出来，避免在锁内执行 await
-            List<byte[]> chunks;
-            lock (_cacheLock)
-            {
-                chunks = new List<byte[]>();
-                while (_audioCache.Count > 0)
+                // 每次在锁内取一块，避免在锁内执行 await
+                byte[] chunk;
+                lock (_cacheLock)
                 {
-                    chunks.Add(_audioCache.Dequeue());
-                }
-            }
-
-            if (chunks.Count > 0)
-            {
-                Logger.LogDebug($"发送缓存的音频数据: {chunks.Count} 个音频块");
-                foreach (var chunk in chunks)
-                {
-                    // Chunks are dropped if the connection closes mid-flush, and the delay is
-                    // applied only after a chunk that was sent.
-                    if (_webSocketClient?.IsConnected == true)
+                    // Caching stays on until the queue is empty, so chunks received during the
+                    // drain join its end and everything goes out in recording order.
+                    if (_audioCache.Count == 0)
                     {
-                        await _webSocketClient.SendAudioDataAsync(chunk);
-                        await Task.Delay(AudioChunkIntervalMs); // 模拟实时发送
+                        _isCachingAudio = false;
+                        break;
                     }
+                    chunk = _audioCache.Dequeue();
                 }
+
+                // Chunks are dropped if the connection closes mid-flush, and the delay is
+                // applied only after a chunk that was sent.
+                if (_webSocketClient?.IsConnected == true)
+                {
+                    await _webSocketClient.SendAudioDataAsync(chunk);
+                    await Task.Delay(AudioChunkIntervalMs); // 模拟实时发送
+                    sent++;
+                }
+            }
+
+            if (sent > 0)
+            {
+                Logger.LogDebug($"发送缓存的音频数据: {sent} 个音频块");
             }
         }
 
@@ -529,7 +527,7 @@ namespace selnetor.Core.RecognitionService
                         // 缓存音频数据，等待WebSocket连接建立
                         Logger.LogDebug($"缓存音频块: size={audioData?.Length ?? 0}, cacheCount={_audioCache.Count + 1}");
                         // The check and the enqueue happen under one lock, so each chunk is either
-                        // queued before the drain or sent directly.
+                        // queued before the drain empties the queue or sent directly after it.
                         _audioCache.Enqueue(audioData!);
                         return;
                     }
