@@ -3,6 +3,7 @@ using System.ComponentModel;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Interop;
+using Microsoft.Win32;
 using selnetor.Core;
 using selnetor.Core.ConfigManager;
 using selnetor.Models.ConfigModels;
@@ -133,11 +134,76 @@ namespace Selnetor.WPF.Views
                 return;
             }
 
+            ApplySettings();
+            SaveStatusText.Text = "已保存";
+        }
+
+        /// <summary>
+        /// 让已保存的设置生效：录音热键类型、鼠标钩子与悬浮窗位置
+        /// </summary>
+        private void ApplySettings()
+        {
+            var config = ConfigManager.Shared;
             var hotkeyService = WpfHotkeyService.Instance;
             hotkeyService.UpdateHotkeyType(config.GetRecordingHotkeyType());
             hotkeyService.UpdateMouseHookStatus();
             FloatingWindow.Instance.SetPosition(Enum.TryParse(config.GetFloatingWindowPosition(), out AnchorPoint anchor) ? anchor : AnchorPoint.BottomCenter);
-            SaveStatusText.Text = "已保存";
+        }
+
+        /// <summary>
+        /// 导入或恢复默认之后：面板显示新值并让它们生效
+        /// </summary>
+        private void ReloadSettings(string status)
+        {
+            // 恢复默认会换成新的设置对象，面板要重新绑定，之后的修改才会保存到它
+            DataContext = SettingsService.Shared.CurrentSettings;
+            LoadTencentCloudSettings();
+            ApplySettings();
+            SaveStatusText.Text = status;
+        }
+
+        private void ExportSettings_Click(object sender, RoutedEventArgs e)
+        {
+            var dialog = new SaveFileDialog { Filter = "JSON 文件 (*.json)|*.json", FileName = "selnetor_settings.json" };
+            if (dialog.ShowDialog(this) != true)
+                return;
+
+            SaveStatusText.Text = SettingsService.Shared.ExportSettings(dialog.FileName)
+                ? $"已导出到 {dialog.FileName}"
+                : "导出失败，请查看日志";
+        }
+
+        private void ImportSettings_Click(object sender, RoutedEventArgs e)
+        {
+            var dialog = new OpenFileDialog { Filter = "JSON 文件 (*.json)|*.json" };
+            if (dialog.ShowDialog(this) != true)
+                return;
+
+            if (!SettingsService.Shared.ImportSettings(dialog.FileName))
+            {
+                SaveStatusText.Text = "导入失败：文件不存在或不是有效的 JSON，设置未改变";
+                return;
+            }
+            ReloadSettings("已导入");
+        }
+
+        private void BackupSettings_Click(object sender, RoutedEventArgs e)
+        {
+            string path = SettingsService.Shared.BackupSettings();
+            SaveStatusText.Text = string.IsNullOrEmpty(path) ? "备份失败，请查看日志" : $"已备份到 {path}";
+        }
+
+        private void ResetSettings_Click(object sender, RoutedEventArgs e)
+        {
+            if (MessageBox.Show(this, "确定把所有设置恢复为默认值吗？", "恢复默认", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
+                return;
+
+            if (!SettingsService.Shared.ResetToDefaults())
+            {
+                SaveStatusText.Text = "恢复默认失败，请查看日志";
+                return;
+            }
+            ReloadSettings("已恢复默认");
         }
 
         private void Window_Closing(object? sender, CancelEventArgs e)
