@@ -1,4 +1,3 @@
-using NAudio.Wave;
 using selnetor.Core.AudioManager;
 using selnetor.Core.ConfigManager;
 using selnetor.Core.RecognitionService;
@@ -173,29 +172,18 @@ namespace Selnetor.Tests
             Environment.GetEnvironmentVariable(name) ?? throw new InvalidOperationException($"{name} 未设置，请用 .ci/run 运行");
 
         /// <summary>
-        /// 写一个 16 kHz 单声道 WAV（默认 0.6 s 与 1 s 的音调，中间 0.7 s 静音），读回 100 ms 一块的 PCM
+        /// 16 kHz 单声道 16 位 PCM（默认 0.6 s 与 1 s 的音调，中间 0.7 s 静音），按 100 ms 一块交出
         /// </summary>
         private static List<byte[]> SpeechPcm(params (int Ms, bool Tone)[] parts)
         {
-            var path = Path.Combine(Path.GetTempPath(), $"selnetor-asr-{Guid.NewGuid():N}.wav");
-            using (var writer = new WaveFileWriter(path, new WaveFormat(16000, 16, 1)))
+            if (parts.Length == 0) parts = new[] { (200, false), (600, true), (700, false), (1000, true), (200, false) };
+            var pcm = new List<byte>();
+            foreach (var (ms, tone) in parts)
             {
-                if (parts.Length == 0) parts = new[] { (200, false), (600, true), (700, false), (1000, true), (200, false) };
-                foreach (var (ms, tone) in parts)
-                {
-                    for (int i = 0; i < ms * 16; i++)
-                        writer.WriteSample(tone ? (float)(0.3 * Math.Sin(2 * Math.PI * 440 * i / 16000.0)) : 0f);
-                }
+                for (int i = 0; i < ms * 16; i++)
+                    pcm.AddRange(BitConverter.GetBytes((short)(tone ? short.MaxValue * 0.3 * Math.Sin(2 * Math.PI * 440 * i / 16000.0) : 0)));
             }
-            var chunks = new List<byte[]>();
-            using (var reader = new WaveFileReader(path))
-            {
-                var buffer = new byte[3200];
-                int n;
-                while ((n = reader.Read(buffer, 0, buffer.Length)) > 0) chunks.Add(buffer[..n]);
-            }
-            File.Delete(path);
-            return chunks;
+            return pcm.Chunk(3200).ToList();
         }
 
         private sealed class Recorder
