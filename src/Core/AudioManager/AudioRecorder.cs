@@ -23,6 +23,7 @@ namespace selnetor.Core.AudioManager
         private string? currentRecordingPath;
         private bool isRecording = false;
         private bool isStreaming = false;
+        private readonly object writerLock = new object();
         #endregion
 
         #region 属性
@@ -54,7 +55,9 @@ namespace selnetor.Core.AudioManager
         {
             try
             {
-                if (isRecording)
+                // Like StartStreaming, either active mode blocks a start, so the running device
+                // is not replaced.
+                if (isRecording || isStreaming)
                 {
                     _logger.LogWarning("录音已在进行中，无法重复开始");
                     return false;
@@ -131,14 +134,17 @@ namespace selnetor.Core.AudioManager
                 // write, so they never reach the writer that is closed next.
                 isRecording = false;
 
-                // 确保文件写入器正确关闭
-                waveFileWriter?.Flush();
-                // Disposing finalises the header sizes, so the file is only complete after this
-                // call.
-                waveFileWriter?.Dispose();
-                // Set to null so that CleanupRecording, run from RecordingStopped, does not
-                // dispose it a second time.
-                waveFileWriter = null;
+                // 确保文件写入器正确关闭；锁住写入器，等正在写入的缓冲写完
+                lock (writerLock)
+                {
+                    waveFileWriter?.Flush();
+                    // Disposing finalises the header sizes, so the file is only complete after this
+                    // call.
+                    waveFileWriter?.Dispose();
+                    // Set to null so that CleanupRecording, run from RecordingStopped, does not
+                    // dispose it a second time.
+                    waveFileWriter = null;
+                }
                 
                 // 等待文件完全释放
                 System.Threading.Thread.Sleep(100);
@@ -200,7 +206,7 @@ namespace selnetor.Core.AudioManager
                 // 写入音频数据到文件（普通录音模式）
                 if (isRecording && !isStreaming)
                 {
-                    waveFileWriter?.Write(e.Buffer, 0, e.BytesRecorded);
+                    lock (writerLock) waveFileWriter?.Write(e.Buffer, 0, e.BytesRecorded);
                 }
                 
                 // 流式识别模式：发送原始PCM数据
@@ -245,8 +251,10 @@ namespace selnetor.Core.AudioManager
         private void OnRecordingStopped(object? sender, NAudio.Wave.StoppedEventArgs e)
         {
             // This is the only place the device is disposed after StopStreaming, so both flags and
-            // waveIn are reset here.
-            CleanupRecording();
+            // waveIn are reset here. A late event from a device that a new start has already
+            // replaced only releases that old device.
+            if (sender == waveIn) CleanupRecording();
+            else (sender as IDisposable)?.Dispose();
             
             if (e.Exception != null)
             {

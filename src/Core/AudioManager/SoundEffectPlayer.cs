@@ -39,7 +39,7 @@ namespace selnetor.Core.AudioManager
         /// <param name="filePath">音效文件路径</param>
         public void PlaySoundEffect(string filePath)
         {
-            WaveStream waveStream;
+            WaveStream? waveStream = null;
             try
             {
                 // A missing file falls back to the embedded resource, then to a synthesized beep.
@@ -79,13 +79,14 @@ namespace selnetor.Core.AudioManager
                 }
                 waveOut = new WaveOutEvent();
                 waveOut.Init(waveStream);
-                // Each handler captures its own waveStream, so the reader is released whenever
-                // playback ends, including an early stop.
+                // Each handler captures its own waveStream and releases its own device (the
+                // sender), so the reader is released whenever playback ends, including an early
+                // stop, and a newer sound in the field keeps playing.
                 waveOut.PlaybackStopped += (sender, e) =>
                 {
                     waveStream?.Dispose();
-                    waveOut?.Dispose();
-                    waveOut = null;
+                    (sender as WaveOutEvent)?.Dispose();
+                    if (ReferenceEquals(waveOut, sender)) waveOut = null;
                 };
                 waveOut.Play();
 
@@ -96,6 +97,7 @@ namespace selnetor.Core.AudioManager
                 // A failure opening or starting the file uses the same fallback chain as a missing
                 // file.
                 _logger.LogError($"播放音效失败: {ex.Message}");
+                waveStream?.Dispose();
                 // 兜底：尝试嵌入音效资源播放
                 var embeddedStream = GetEmbeddedBerWavStream();
                 if (embeddedStream != null)
@@ -117,19 +119,20 @@ namespace selnetor.Core.AudioManager
         /// <param name="audioStream">音效流</param>
         private void PlaySoundEffectFromStream(Stream audioStream)
         {
+            // 将流保存为临时文件，再通过文件读取器播放
+            string tempPath = Path.Combine(Path.GetTempPath(), $"selnetor_sound_{Guid.NewGuid():N}.mov");
+            MediaFoundationReader? waveStream = null;
             try
             {
                 // 停止当前播放
                 StopCurrentPlayback();
 
-                // 将流保存为临时文件，再通过文件读取器播放
-                string tempPath = Path.Combine(Path.GetTempPath(), $"selnetor_sound_{Guid.NewGuid():N}.mov");
                 using (var fs = File.Create(tempPath))
                 {
                     audioStream.CopyTo(fs);
                 }
 
-                var waveStream = new MediaFoundationReader(tempPath);
+                waveStream = new MediaFoundationReader(tempPath);
                 waveOut = new WaveOutEvent();
                 waveOut.Init(waveStream);
                 // The handler owns the reader, resource stream, device and temp file. Each step
@@ -138,8 +141,8 @@ namespace selnetor.Core.AudioManager
                 {
                     try { waveStream?.Dispose(); } catch { }
                     try { audioStream?.Dispose(); } catch { }
-                    try { waveOut?.Dispose(); } catch { }
-                    waveOut = null;
+                    try { (sender as WaveOutEvent)?.Dispose(); } catch { }
+                    if (ReferenceEquals(waveOut, sender)) waveOut = null;
                     // 清理临时文件
                     try { if (File.Exists(tempPath)) File.Delete(tempPath); } catch { }
                 };
@@ -150,8 +153,11 @@ namespace selnetor.Core.AudioManager
             catch (Exception ex)
             {
                 _logger.LogError($"播放嵌入音效失败: {ex.Message}");
-                // No PlaybackStopped handler will run, so the stream is disposed here.
+                // No PlaybackStopped handler will run, so the stream, reader and temp file are
+                // released here.
                 audioStream?.Dispose();
+                waveStream?.Dispose();
+                try { if (File.Exists(tempPath)) File.Delete(tempPath); } catch { }
                 PlayFallbackBeep();
             }
         }
@@ -536,8 +542,8 @@ namespace selnetor.Core.AudioManager
                 // Fires once the 200 ms provider runs out, which releases the device.
                 waveOut.PlaybackStopped += (s, e) =>
                 {
-                    waveOut?.Dispose();
-                    waveOut = null;
+                    (s as WaveOutEvent)?.Dispose();
+                    if (ReferenceEquals(waveOut, s)) waveOut = null;
                 };
                 waveOut.Play();
 
