@@ -18,6 +18,8 @@ public static class AsrRoutes
     private static string _lastHotwordList = "";
     // 仅供测试：下一次握手（HTTP 101 应答）推迟的毫秒数，模拟就绪较慢的连接
     private static int _holdHandshakeMs;
+    // 仅供测试：下一次 final=1 应答推迟的毫秒数，模拟迟到的完成回复
+    private static int _holdFinalMs;
 
     /// <summary>
     /// 注册实时识别路由
@@ -30,6 +32,7 @@ public static class AsrRoutes
 
         app.MapGet("/_stub/asr/hotword_list", () => _lastHotwordList);
         app.MapPost("/_stub/asr/hold_handshake/{ms:int}", (int ms) => _holdHandshakeMs = ms);
+        app.MapPost("/_stub/asr/hold_final/{ms:int}", (int ms) => _holdFinalMs = ms);
 
         app.Map("/asr/v2/{appId}", async (HttpContext ctx, string appId) =>
         {
@@ -99,6 +102,7 @@ public static class AsrRoutes
                 {
                     if (_pending.Count >= 2) await Frame(_pending.ToArray());
                     if (_inSentence) await Result(2);
+                    await Task.Delay(Interlocked.Exchange(ref _holdFinalMs, 0));
                     await Send(ws, new { code = 0, message = "success", voice_id = voiceId, message_id = $"{voiceId}_{_messageNo++}", final = 1 });
                     await ws.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "final", CancellationToken.None);
                     return;

@@ -136,11 +136,7 @@ namespace Selnetor.Tests
         [Fact]
         public async Task AudioHeldDuringASlowConnectIsSentInRecordingOrderBeforeTheEndMarker()
         {
-            using (var http = new HttpClient())
-            {
-                var url = Env("SELNETOR_ASR_URL").Replace("ws://", "http://") + "/_stub/asr/hold_handshake/800";
-                (await http.PostAsync(url, null)).EnsureSuccessStatusCode();
-            }
+            await StubPost("hold_handshake/800");
             using var service = new RealtimeASRService(ProgramConfig());
             var completed = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
             service.RecognitionCompleted += (_, text) => completed.TrySetResult(text);
@@ -156,6 +152,60 @@ namespace Selnetor.Tests
             Assert.True(await start);
 
             Assert.Equal("语音200毫秒语音800毫秒", await completed.Task.WaitAsync(Timeout));
+        }
+
+        [Fact]
+        public async Task FinalArrivingAfterTheCompletionTimeoutDoesNotCompleteAgain()
+        {
+            await StubPost("hold_final/3500"); // 完成超时为 3 s
+            using var service = new RealtimeASRService(ProgramConfig());
+            var completions = new List<string>();
+            var idle = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+            service.StateChanged += (_, s) => { if (s == RealtimeRecognitionState.Idle) idle.TrySetResult(); };
+            service.RecognitionCompleted += (_, text) => { lock (completions) completions.Add(text); };
+
+            Assert.True(await service.StartRealtimeRecognitionAsync());
+            foreach (var chunk in SpeechPcm())
+            {
+                AudioRecorder.Shared.AudioSamplesReceived?.Invoke(chunk);
+                await Task.Delay(20);
+            }
+            Assert.True(await service.StopRealtimeRecognitionAsync());
+
+            await idle.Task.WaitAsync(Timeout); // 超时完成 1 s 后断开，迟到的 final 在这之前
+            Assert.Equal(new[] { "语音600毫秒语音1000毫秒" }, completions);
+        }
+
+        [Fact]
+        public async Task NoReconnectAfterADisconnectDuringTheRetryWaitOrADisposeWhileConnected()
+        {
+            // 未配置 AppId：握手地址无此路由，连接失败后排定 2 s 后重连，等待期间主动断开
+            var config = ProgramConfig();
+            config.AppId = "";
+            using var waiting = new TencentASRWebSocketClient(config);
+            var waitingRec = new Recorder(waiting);
+            Assert.False(await waiting.ConnectAsync());
+            await waiting.DisconnectAsync();
+
+            var disposed = new TencentASRWebSocketClient(ProgramConfig());
+            var disposedRec = new Recorder(disposed);
+            Assert.True(await disposed.ConnectAsync());
+            await disposedRec.Ready.Task.WaitAsync(Timeout);
+            disposed.Dispose();
+
+            await Task.Delay(2500);
+            Assert.Equal(new[] { Connecting, Disconnected }, waitingRec.States);
+            Assert.Equal(new[] { Connecting, Connected, Ready, Disconnected }, disposedRec.States);
+        }
+
+        /// <summary>
+        /// 替身的测试专用路由
+        /// </summary>
+        private static async Task StubPost(string route)
+        {
+            using var http = new HttpClient();
+            var url = Env("SELNETOR_ASR_URL").Replace("ws://", "http://") + "/_stub/asr/" + route;
+            (await http.PostAsync(url, null)).EnsureSuccessStatusCode();
         }
 
         /// <summary>

@@ -485,12 +485,14 @@ namespace selnetor.Core.RecognitionService
 
                 CleanupTimers();
 
-                // 延迟断开连接（后台执行，不阻塞）
+                // 延迟断开连接（后台执行，不阻塞）；期间取消后可能已开始新会话，不再去断开它
+                var sessionToken = _cancellationTokenSource?.Token ?? CancellationToken.None;
                 _ = Task.Run(async () =>
                 {
                     // The state stays Completed during this delay, so a start inside this second
                     // returns false.
                     await Task.Delay(1000); // 等待1秒确保所有结果都已处理
+                    if (sessionToken.IsCancellationRequested) return;
 
                     if (_webSocketClient != null)
                     {
@@ -602,6 +604,8 @@ namespace selnetor.Core.RecognitionService
             try
             {
                 Logger.LogDebug($"收到识别完成回调: final={final}, currentTextLen={_currentText?.Length ?? 0}, finalTextLen={_finalText?.Length ?? 0}");
+                // 完成超时已先完成本次识别时，迟到的回调不再重复完成
+                if (CurrentState != RealtimeRecognitionState.Recognizing) return;
                 _recognitionCompletedViaCallback = true;
                 // Prefers _finalText and falls back to _currentText when no segment end arrived;
                 // this is the reverse of the timer's order.
@@ -666,7 +670,8 @@ namespace selnetor.Core.RecognitionService
                     CleanupTimers();
                     
                     _webSocketClient?.Dispose();
-                    _audioRecorder?.Dispose();
+                    // 录音器是进程共享的，这里只退订，不释放
+                    if (_audioRecorder != null) _audioRecorder.AudioSamplesReceived -= OnAudioSamplesReceived;
                 }
 
                 _disposed = true;

@@ -426,6 +426,8 @@ namespace selnetor.Core.RecognitionService
         private void StartHeartbeat()
         {
             Logger.LogDebug("启动 WebSocket 心跳检测");
+            // 重连后换新定时器，旧的先释放，免得几个定时器同时排定重连
+            _heartbeatTimer?.Dispose();
             // Checks run every 30 s and fire after 60 s without traffic, so a stall is noticed 60
             // to 90 s after the last message.
             _heartbeatTimer = new System.Threading.Timer(
@@ -447,9 +449,10 @@ namespace selnetor.Core.RecognitionService
                 if (timeSinceLastMessage.TotalSeconds > 60)
                 {
                     Logger.LogWarning("WebSocket连接心跳超时，准备重连");
-                    // The timer keeps running, so while the silence lasts each tick schedules
-                    // another reconnect, and each one uses up an attempt.
-                    _ = Task.Run(AutoReconnect);
+                    // The stalled socket still counts as connected, so a connect would return at
+                    // once. Aborting it ends the receive loop, whose finally block schedules the
+                    // reconnect as for any dropped connection.
+                    _webSocket?.Abort();
                 }
                 else
                 {
@@ -484,7 +487,10 @@ namespace selnetor.Core.RecognitionService
             _reconnectAttempts++;
             Logger.LogDebug($"第{_reconnectAttempts}次重连ASR服务，延迟 {ReconnectDelayMs * _reconnectAttempts}ms...");
 
+            // 等待期间调用方主动断开或释放（取消了本次连接的令牌）时不再重连
+            var token = _cancellationTokenSource.Token;
             await Task.Delay(ReconnectDelayMs * _reconnectAttempts);
+            if (token.IsCancellationRequested) return;
             await ConnectAsync();
         }
 
@@ -509,6 +515,9 @@ namespace selnetor.Core.RecognitionService
 
             if (disposing)
             {
+                // Like DisconnectAsync, Disconnected is set before the cancel, so the receive
+                // loop's finally block does not schedule a reconnect on a disposed client.
+                ConnectionState = TencentASRConnectionState.Disconnected;
                 _heartbeatTimer?.Dispose();
                 // The token is cancelled before the socket is disposed, so pending receives and
                 // sends stop on cancellation.
