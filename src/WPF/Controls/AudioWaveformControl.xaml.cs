@@ -82,13 +82,14 @@ namespace Selnetor.WPF.Controls
         }
 
         /// <summary>
-        /// Bars and the timer are built only once the control has loaded, so StartAnimation must
-        /// not run before Loaded or _animationTimer is still null.
+        /// Bars and the timer are built only once the control has loaded; a recording switched on
+        /// before then starts its animation here.
         /// </summary>
         private void OnLoaded(object sender, RoutedEventArgs e)
         {
             InitializeBars();
             InitializeTimer();
+            if (IsRecording) StartAnimation();
         }
 
         private void OnSizeChanged(object sender, SizeChangedEventArgs e)
@@ -192,8 +193,8 @@ namespace Selnetor.WPF.Controls
         private void StartAnimation()
         {
             // The guard keeps a second start from scheduling another round of animations on top of
-            // the one already running.
-            if (_isAnimating) return;
+            // the one already running; before Loaded there is no timer yet and OnLoaded starts it.
+            if (_isAnimating || _animationTimer == null) return;
 
             _isAnimating = true;
             _animationTimer!.Start();
@@ -203,7 +204,7 @@ namespace Selnetor.WPF.Controls
         private void StopAnimation()
         {
             _isAnimating = false;
-            _animationTimer!.Stop();
+            _animationTimer?.Stop();
             
             // 平滑过渡到静止状态
             foreach (var bar in _bars)
