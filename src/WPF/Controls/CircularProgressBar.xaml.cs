@@ -92,9 +92,9 @@ namespace Selnetor.WPF.Controls
             if (ProgressPath == null) return;
 
             // If Maximum equals Minimum the division gives NaN or infinity; infinity is clamped,
-            // but NaN passes both checks.
+            // and NaN (all three equal) counts as no progress.
             double percentage = (Value - Minimum) / (Maximum - Minimum);
-            if (percentage < 0) percentage = 0;
+            if (double.IsNaN(percentage) || percentage < 0) percentage = 0;
             if (percentage > 1) percentage = 1;
 
             // 计算弧线角度（0度到360度）
