@@ -41,8 +41,7 @@ namespace Selnetor.WPF.Services
 
         /// <summary>
         /// The recording and AI assistant flows share one AudioRecorder, so only one of them can
-        /// hold the microphone at a time; neither start path checks whether the other is already
-        /// recording.
+        /// hold the microphone at a time; the assistant does not start while dictation records.
         /// </summary>
         private readonly ILogger _logger;
         private readonly ConfigManager _configManager;
@@ -759,6 +758,12 @@ namespace Selnetor.WPF.Services
                 if (_isAIAssistantRecording)
                 {
                     _logger.LogWarning("当前AI助手正在录音，忽略重复的热键按下");
+                    return;
+                }
+
+                if (_isRecording || _isRealtimeRecording)
+                {
+                    _logger.LogWarning("当前正在听写录音，忽略AI助手热键按下");
                     return;
                 }
 
