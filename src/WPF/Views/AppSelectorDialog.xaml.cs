@@ -144,11 +144,11 @@ namespace Selnetor.WPF.Views
                             // drop unrelated apps whose names merely contain them.
                             if (ContainsIgnoredKeyword(displayName)) continue;
 
-                            // 提取进程名
+                            // 提取进程名（卸载/安装程序等不是应用自己的进程名，跳过）
                             var rawApp = ExtractExeName(appKey.GetValue("UninstallString") as string);
-                            if (string.IsNullOrWhiteSpace(rawApp))
+                            if (string.IsNullOrWhiteSpace(rawApp) || IsNotAppExeName(rawApp))
                                 rawApp = ExtractExeName(appKey.GetValue("DisplayIcon") as string);
-                            if (string.IsNullOrWhiteSpace(rawApp))
+                            if (string.IsNullOrWhiteSpace(rawApp) || IsNotAppExeName(rawApp))
                                 rawApp = displayName.Replace(" ", "") + ".exe";
 
                             // First source wins: later hives, later paths and later scans keep an
@@ -320,6 +320,17 @@ namespace Selnetor.WPF.Views
                 return Path.GetFileName(raw).Trim();
             }
             catch { return null; }
+        }
+
+        /// <summary>
+        /// 不是应用自己的进程名：非 .exe（如 app.ico、MsiExec.exe /X{...}），
+        /// 或通用卸载/安装程序（如 unins000.exe、setup.exe、Update.exe）
+        /// </summary>
+        private static bool IsNotAppExeName(string exeName)
+        {
+            var names = new[] { "unins", "msiexec", "setup", "install", "update" };
+            return !exeName.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) ||
+                   names.Any(k => exeName.Contains(k, StringComparison.OrdinalIgnoreCase));
         }
 
         private static bool ContainsIgnoredKeyword(string displayName)
