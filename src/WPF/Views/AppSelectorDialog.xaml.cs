@@ -308,6 +308,9 @@ namespace Selnetor.WPF.Views
         {
             if (string.IsNullOrWhiteSpace(raw)) return null;
             raw = raw.Trim().Trim('"', '\'');
+            // 带引号的路径只取引号内的部分："C:\app.exe",0 → C:\app.exe
+            var quoteIdx = raw.IndexOf('"');
+            if (quoteIdx > 0) raw = raw.Substring(0, quoteIdx);
             // 处理带图标索引的情况：app.exe,0 → app.exe
             var commaIdx = raw.IndexOf(',');
             // Only cuts when the comma is past position 0, e.g. "app.exe,0" gives "app.exe"; a
@@ -315,8 +318,7 @@ namespace Selnetor.WPF.Views
             if (commaIdx > 0) raw = raw.Substring(0, commaIdx);
             try
             {
-                // Quotes are only stripped at the ends, so an unquoted command with arguments
-                // keeps them in the returned name.
+                // An unquoted command with arguments keeps them in the returned name.
                 return Path.GetFileName(raw).Trim();
             }
             catch { return null; }
