@@ -417,6 +417,10 @@ namespace Selnetor.WPF.Views
                         OsType = "windows"
                     })
                     .ToList();
+                // 本次扫描未列出的预选应用原样保留，确认时不丢失已保存的配置
+                SelectedApps.AddRange(_preSelected.Where(p => !_allApps.Any(a =>
+                    string.Equals(p.AppId, a.AppId, StringComparison.OrdinalIgnoreCase) ||
+                    string.Equals(p.AppName, a.AppName, StringComparison.OrdinalIgnoreCase))));
 
                 _logger.LogInfo($"[AppSelector] 选择了 {SelectedApps.Count} 个应用");
                 DialogResult = true;
