@@ -166,9 +166,9 @@ public partial class LoginDialog : Window
             RegisterButton.IsEnabled = !isLoading;
 
             LoadingIndicator.Visibility = isLoading ? Visibility.Visible : Visibility.Collapsed;
-            // Starting or ending a load hides the previous error, so ShowError must be called
-            // after SetLoadingState(true).
-            ErrorMessage.Visibility = Visibility.Collapsed;
+            // Starting a load hides the previous error; ending one keeps an error shown during
+            // the attempt visible.
+            if (isLoading) ErrorMessage.Visibility = Visibility.Collapsed;
 
             if (isLoading)
             {
