@@ -173,9 +173,9 @@ namespace Selnetor.WPF.Views
                     
                     // 计算洞的位置：使用WPF标准转换
                     var originPointInScreen = floatingWindow.PointToScreen(
-                        new System.Windows.Point(width * origin.X, height * origin.Y));
-                    // The hole is centred on the origin point, not on the window centre. With a
-                    // bottom origin, its centre sits on the window's lower edge.
+                        new System.Windows.Point(width / 2, height / 2));
+                    // The hole is centred on the window centre, like the ring around the window,
+                    // whatever the position setting.
                     var originPointInGuide = this.PointFromScreen(originPointInScreen);
                     
                     // 更新洞的位置和大小
