@@ -1673,6 +1673,7 @@ namespace Selnetor.WPF.Views
                     {
                         string processName = process.ProcessName;
                         currentAppName = processName;
+                        currentAppIcon = null; // 提取失败时不沿用上一个应用的图标
 
                         // 优先从缓存获取
                         if (iconCache.ContainsKey(processName))
@@ -1690,7 +1691,7 @@ namespace Selnetor.WPF.Views
                             try
                             {
                                 string exePath = process.MainModule.FileName;
-                                var icon = System.Drawing.Icon.ExtractAssociatedIcon(exePath);
+                                using var icon = System.Drawing.Icon.ExtractAssociatedIcon(exePath);
                                 if (icon != null)
                                 {
                                     currentAppIcon = System.Windows.Interop.Imaging.CreateBitmapSourceFromHIcon(
