@@ -450,6 +450,7 @@ namespace Selnetor.WPF.Views
                     hideTimer.Tick += (sender, args) =>
                     {
                         hideTimer.Stop();
+                        if (isAnimating) return; // 新录音已开始展开，不再隐藏它刚显示的内容
                         StandardModeGrid.Visibility = Visibility.Collapsed;
                         LiveRecordingGrid.Visibility = Visibility.Collapsed;
                     };
@@ -1146,6 +1147,7 @@ namespace Selnetor.WPF.Views
             timer.Tick += (s, e) =>
             {
                 timer.Stop();
+                if (currentState != FloatingWindowState.Finished) return; // 新会话已开始，不再收起和隐藏
 
                 // 如果当前是大尺寸，收缩到小尺寸
                 if (currentSize == WindowSize.Large)
