@@ -183,6 +183,7 @@ namespace Selnetor.WPF.Controls
 
         private void InitializeTimer()
         {
+            if (_animationTimer != null) return; // 再次加载时沿用已有定时器，避免旧定时器无法停止
             _animationTimer = new DispatcherTimer
             {
                 Interval = TimeSpan.FromMilliseconds(AnimationSpeed)
@@ -267,7 +268,7 @@ namespace Selnetor.WPF.Controls
             for (int i = 0; i < _bars.Count; i++)
             {
                 // 计算到中心的距离比例
-                double distanceFromCenter = Math.Abs(i - centerIndex) / (double)centerIndex;
+                double distanceFromCenter = Math.Abs(i - centerIndex) / (double)Math.Max(1, centerIndex);
                 
                 // 基础高度：中心高，两边低
                 double baseHeight = (1 - distanceFromCenter * 0.7) * maxHeight;
@@ -303,7 +304,7 @@ namespace Selnetor.WPF.Controls
             {
                 var bar = _bars[i];
                 
-                double distanceFromCenter = Math.Abs(i - centerIndex) / (double)centerIndex;
+                double distanceFromCenter = Math.Abs(i - centerIndex) / (double)Math.Max(1, centerIndex);
                 // The outer bars keep 50% here, a flatter shape than the idle wave, and the random
                 // spread is narrower, from 50% to 100%.
                 double baseHeight = (1 - distanceFromCenter * 0.5) * maxHeight;
