@@ -248,6 +248,7 @@ namespace Selnetor.WPF.Views
                     }
                 }
                 catch { }
+                finally { proc.Dispose(); }
             }
         }
 
