@@ -188,10 +188,11 @@ public partial class TextCorrectionManagementWindow : Window
         catch (Exception ex)
         {
             _logger.LogError($"[TextCorrectionManagement] 加载分组列表失败: {ex.Message}");
-            // On an exception both the list and the empty panel stay collapsed, leaving the area
-            // blank until the next reload.
+            // On an exception the empty panel is shown, as for a null result, so the area is not
+            // blank.
             LoadingPanel.Visibility = Visibility.Collapsed;
             System.Windows.MessageBox.Show($"加载分组列表失败: {ex.Message}", "错误", MessageBoxButton.OK, MessageBoxImage.Error);
+            EmptyPanel.Visibility = Visibility.Visible;
         }
     }
 
