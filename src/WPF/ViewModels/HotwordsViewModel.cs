@@ -356,6 +356,7 @@ namespace Selnetor.WPF.ViewModels
                         // exception, IsDeleting is reset so the item can be deleted again.
                         Hotwords.Remove(hotword);
                         UpdateHotwordCountText();
+                        UpdateCanAddHotword();
                     });
 
                     StatusMessage = "热词删除成功";
