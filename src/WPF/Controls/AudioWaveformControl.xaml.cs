@@ -82,13 +82,14 @@ namespace Selnetor.WPF.Controls
         }
 
         /// <summary>
-        /// Bars and the timer are built only once the control has loaded, so StartAnimation must
-        /// not run before Loaded or _animationTimer is still null.
+        /// Bars and the timer are built only once the control has loaded; a recording switched on
+        /// before then starts its animation here.
         /// </summary>
         private void OnLoaded(object sender, RoutedEventArgs e)
         {
             InitializeBars();
             InitializeTimer();
+            if (IsRecording) StartAnimation();
         }
 
         private void OnSizeChanged(object sender, SizeChangedEventArgs e)
@@ -182,6 +183,7 @@ namespace Selnetor.WPF.Controls
 
         private void InitializeTimer()
         {
+            if (_animationTimer != null) return; // 再次加载时沿用已有定时器，避免旧定时器无法停止
             _animationTimer = new DispatcherTimer
             {
                 Interval = TimeSpan.FromMilliseconds(AnimationSpeed)
@@ -192,8 +194,8 @@ namespace Selnetor.WPF.Controls
         private void StartAnimation()
         {
             // The guard keeps a second start from scheduling another round of animations on top of
-            // the one already running.
-            if (_isAnimating) return;
+            // the one already running; before Loaded there is no timer yet and OnLoaded starts it.
+            if (_isAnimating || _animationTimer == null) return;
 
             _isAnimating = true;
             _animationTimer!.Start();
@@ -203,7 +205,7 @@ namespace Selnetor.WPF.Controls
         private void StopAnimation()
         {
             _isAnimating = false;
-            _animationTimer!.Stop();
+            _animationTimer?.Stop();
             
             // 平滑过渡到静止状态
             foreach (var bar in _bars)
@@ -266,7 +268,7 @@ namespace Selnetor.WPF.Controls
             for (int i = 0; i < _bars.Count; i++)
             {
                 // 计算到中心的距离比例
-                double distanceFromCenter = Math.Abs(i - centerIndex) / (double)centerIndex;
+                double distanceFromCenter = Math.Abs(i - centerIndex) / (double)Math.Max(1, centerIndex);
                 
                 // 基础高度：中心高，两边低
                 double baseHeight = (1 - distanceFromCenter * 0.7) * maxHeight;
@@ -302,7 +304,7 @@ namespace Selnetor.WPF.Controls
             {
                 var bar = _bars[i];
                 
-                double distanceFromCenter = Math.Abs(i - centerIndex) / (double)centerIndex;
+                double distanceFromCenter = Math.Abs(i - centerIndex) / (double)Math.Max(1, centerIndex);
                 // The outer bars keep 50% here, a flatter shape than the idle wave, and the random
                 // spread is narrower, from 50% to 100%.
                 double baseHeight = (1 - distanceFromCenter * 0.5) * maxHeight;

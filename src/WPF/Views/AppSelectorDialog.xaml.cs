@@ -144,11 +144,11 @@ namespace Selnetor.WPF.Views
                             // drop unrelated apps whose names merely contain them.
                             if (ContainsIgnoredKeyword(displayName)) continue;
 
-                            // 提取进程名
+                            // 提取进程名（卸载/安装程序等不是应用自己的进程名，跳过）
                             var rawApp = ExtractExeName(appKey.GetValue("UninstallString") as string);
-                            if (string.IsNullOrWhiteSpace(rawApp))
+                            if (string.IsNullOrWhiteSpace(rawApp) || IsNotAppExeName(rawApp))
                                 rawApp = ExtractExeName(appKey.GetValue("DisplayIcon") as string);
-                            if (string.IsNullOrWhiteSpace(rawApp))
+                            if (string.IsNullOrWhiteSpace(rawApp) || IsNotAppExeName(rawApp))
                                 rawApp = displayName.Replace(" ", "") + ".exe";
 
                             // First source wins: later hives, later paths and later scans keep an
@@ -248,6 +248,7 @@ namespace Selnetor.WPF.Views
                     }
                 }
                 catch { }
+                finally { proc.Dispose(); }
             }
         }
 
@@ -308,6 +309,9 @@ namespace Selnetor.WPF.Views
         {
             if (string.IsNullOrWhiteSpace(raw)) return null;
             raw = raw.Trim().Trim('"', '\'');
+            // 带引号的路径只取引号内的部分："C:\app.exe",0 → C:\app.exe
+            var quoteIdx = raw.IndexOf('"');
+            if (quoteIdx > 0) raw = raw.Substring(0, quoteIdx);
             // 处理带图标索引的情况：app.exe,0 → app.exe
             var commaIdx = raw.IndexOf(',');
             // Only cuts when the comma is past position 0, e.g. "app.exe,0" gives "app.exe"; a
@@ -315,11 +319,21 @@ namespace Selnetor.WPF.Views
             if (commaIdx > 0) raw = raw.Substring(0, commaIdx);
             try
             {
-                // Quotes are only stripped at the ends, so an unquoted command with arguments
-                // keeps them in the returned name.
+                // An unquoted command with arguments keeps them in the returned name.
                 return Path.GetFileName(raw).Trim();
             }
             catch { return null; }
+        }
+
+        /// <summary>
+        /// 不是应用自己的进程名：非 .exe（如 app.ico、MsiExec.exe /X{...}），
+        /// 或通用卸载/安装程序（如 unins000.exe、setup.exe、Update.exe）
+        /// </summary>
+        private static bool IsNotAppExeName(string exeName)
+        {
+            var names = new[] { "unins", "msiexec", "setup", "install", "update" };
+            return !exeName.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) ||
+                   names.Any(k => exeName.Contains(k, StringComparison.OrdinalIgnoreCase));
         }
 
         private static bool ContainsIgnoredKeyword(string displayName)
@@ -404,6 +418,10 @@ namespace Selnetor.WPF.Views
                         OsType = "windows"
                     })
                     .ToList();
+                // 本次扫描未列出的预选应用原样保留，确认时不丢失已保存的配置
+                SelectedApps.AddRange(_preSelected.Where(p => !_allApps.Any(a =>
+                    string.Equals(p.AppId, a.AppId, StringComparison.OrdinalIgnoreCase) ||
+                    string.Equals(p.AppName, a.AppName, StringComparison.OrdinalIgnoreCase))));
 
                 _logger.LogInfo($"[AppSelector] 选择了 {SelectedApps.Count} 个应用");
                 DialogResult = true;
