@@ -31,6 +31,16 @@ namespace Selnetor.Tests
         }
 
         [Fact]
+        public void LoadTakesTheHotkeyTypeThatConfigStored()
+        {
+            _config.SetRecordingHotkeyType(ConfigManager.HotkeyType.LeftAlt);
+
+            _service.LoadSettings();
+
+            Assert.Equal(HotkeyType.LeftAlt, _service.CurrentSettings.RecordingHotkeyType);
+        }
+
+        [Fact]
         public void SavedSettingsLoadBackFromAppJson()
         {
             var values = new Dictionary<string, object>

@@ -204,21 +204,21 @@ namespace selnetor.Core.ConfigManager
         /// </summary>
         private HotkeyType ParseHotkeyType(string hotkeyString)
         {
-            // Only the exact strings below, including case and spaces, select a type. Any other
-            // string, null included, maps to RightCtrl.
+            // Only the exact names that GetHotkeyString writes, including case, select a type.
+            // Any other string, null included, maps to RightCtrl.
             switch (hotkeyString)
             {
                 case "Fn":
                     return HotkeyType.Fn;
-                case "Right Ctrl":
+                case "RightCtrl":
                     return HotkeyType.RightCtrl;
-                case "Left Ctrl":
+                case "LeftCtrl":
                     return HotkeyType.LeftCtrl;
-                case "Caps Lock":
+                case "CapsLock":
                     return HotkeyType.CapsLock;
-                case "Left Alt":
+                case "LeftAlt":
                     return HotkeyType.LeftAlt;
-                case "Right Alt":
+                case "RightAlt":
                     return HotkeyType.RightAlt;
                 default:
                     return HotkeyType.RightCtrl;
