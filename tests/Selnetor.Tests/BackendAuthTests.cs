@@ -80,6 +80,7 @@ namespace Selnetor.Tests
             ServiceManager.Shared.LogoutUser();
 
             Assert.Null(ConfigManager.Shared.GetJWTToken());
+            Assert.False(auth.IsLoggedIn);
             Assert.Null(auth.CurrentUser);
             var ex = await Assert.ThrowsAsync<APIResponseException>(() => HotwordService.Shared.GetHotwordListAsync());
             Assert.NotEqual(0, ex.ErrorCode);

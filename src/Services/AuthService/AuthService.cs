@@ -365,6 +365,7 @@ namespace selnetor.Services.AuthService
             // the running client from sending one.
             _configManager.ClearUserSettings();
             _apiClient.SetJWTToken(null);
+            IsLoggedIn = false;
             CurrentUser = null;
             _logger.LogInfo("用户已登出");
         }
