@@ -44,6 +44,11 @@ namespace Selnetor.Tests
 
                 Assert.Equal("你好好", text);
                 Assert.Equal("tiny", service.GetCurrentModelId());
+
+                // 识别进行中卸载模型：卸载等推理结束，或推理前重新加载
+                var running = service.RecognizeAudioAsync(wav);
+                service.UnloadModel();
+                Assert.Equal("你好好", await running);
             }
             finally
             {

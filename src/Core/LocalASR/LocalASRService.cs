@@ -89,8 +89,8 @@ namespace selnetor.Core.LocalASR
         {
             lock (_modelLock)
             {
-                // The flags are checked and set under the lock, but the load itself runs outside
-                // it so callers are not blocked for the whole load.
+                // The flags are checked and set under the lock; the load itself runs later on a
+                // background task, so callers are not blocked for the whole load.
                 if (_isModelLoaded || _isPreloading)
                 {
                     _logger.LogInfo("[LocalASR] 模型已加载或正在加载，跳过");
@@ -111,12 +111,14 @@ namespace selnetor.Core.LocalASR
             {
                 try
                 {
-                    // This runs without _modelLock held, unlike the load started from
-                    // RecognizeAudioAsync.
-                    InitializeModel();
-
                     lock (_modelLock)
                     {
+                        // The load holds _modelLock, like the one started from RecognizeAudioAsync,
+                        // so the two never overlap; a model loaded or unloaded meanwhile is skipped.
+                        if (_isPreloading && !_isModelLoaded)
+                        {
+                            InitializeModel();
+                        }
                         _isPreloading = false;
                         _logger.LogInfo("[LocalASR] ✅ 模型预加载完成");
                     }
@@ -142,8 +144,9 @@ namespace selnetor.Core.LocalASR
         {
             lock (_modelLock)
             {
-                // Unloading when nothing is loaded, including while a preload is still running,
-                // does nothing.
+                // A preload that has not taken the lock yet is called off; one that is loading
+                // holds the lock, so this waits and then unloads its model.
+                _isPreloading = false;
                 if (!_isModelLoaded)
                 {
                     return;
@@ -195,7 +198,19 @@ namespace selnetor.Core.LocalASR
                 }
                 
                 // 在后台线程执行推理（避免阻塞 UI）
-                return await Task.Run(() => RunInference(audioData));
+                return await Task.Run(() =>
+                {
+                    // Inference holds the lock, so UnloadModel waits for it; a model unloaded since
+                    // the check above is loaded again.
+                    lock (_modelLock)
+                    {
+                        if (!_isModelLoaded)
+                        {
+                            InitializeModel();
+                        }
+                        return RunInference(audioData);
+                    }
+                });
             }
             catch (LocalASRException)
             {
