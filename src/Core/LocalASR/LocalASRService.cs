@@ -251,7 +251,8 @@ namespace selnetor.Core.LocalASR
                 
                 _logger.LogInfo($"[LocalASR] 模型路径: {modelPath}");
                 
-                // 加载 ONNX 模型
+                // 加载 ONNX 模型（先释放上次加载失败时留下的引擎）
+                _inferenceEngine?.Dispose();
                 _inferenceEngine = new ONNXInferenceEngine();
                 _inferenceEngine.LoadModel(modelPath);
                 
