@@ -298,8 +298,8 @@ namespace selnetor.Core.ConfigManager
 
         /// <summary>
         /// Lazy in its default thread-safe mode builds the instance once, even under concurrent
-        /// first access. An exception thrown by the constructor, such as an unwritable base
-        /// directory, is cached and rethrown on every later access to Shared.
+        /// first access. An exception thrown by the constructor would be cached and rethrown on
+        /// every later access to Shared.
         /// </summary>
         private static readonly Lazy<ConfigManager> _instance =
             new Lazy<ConfigManager>(() => new ConfigManager());
@@ -351,7 +351,16 @@ namespace selnetor.Core.ConfigManager
             _settings = new Dictionary<string, object>();
 
             // 确保配置目录存在
-            Directory.CreateDirectory(Path.GetDirectoryName(_configPath));
+            try
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(_configPath));
+            }
+            catch (Exception ex)
+            {
+                // A write-protected base directory still reads an existing file; saves then fail
+                // and are only logged.
+                _logger.LogError($"创建配置目录失败: {ex.Message}");
+            }
 
             // 加载配置
             LoadSettings();
