@@ -600,10 +600,12 @@ namespace selnetor.Core.ConfigManager
         {
             try
             {
-                // This method takes no lock of its own. It serializes _settings as it stands when
-                // called.
-                var jsonContent = JsonConvert.SerializeObject(_settings, Formatting.Indented);
-                File.WriteAllText(_configPath, jsonContent, Encoding.UTF8);
+                // The lock is reentrant, so the setters that call this while holding it go on.
+                lock (_lock)
+                {
+                    var jsonContent = JsonConvert.SerializeObject(_settings, Formatting.Indented);
+                    File.WriteAllText(_configPath, jsonContent, Encoding.UTF8);
+                }
                 _logger.LogDebug("配置保存成功");
             }
             catch (Exception ex)
