@@ -13,7 +13,7 @@ namespace Selnetor.Tests
         [InlineData(".txt", "<unk> 0\n你 1\n好 3\n")]                      // "token id"
         [InlineData(".json", "{\"0\": \"<s>\", \"1\": \"你\", \"3\": \"好\"}")] // ID -> token
         [InlineData(".JSON", "{\"你\": 1, \"<|zh|>\": 2, \"好\": \"3\"}")]    // token -> ID（数字或数字文本）
-        [InlineData(".json", "[\"<blank>\", 7, \"你\", \"<|zh|>\", \"好\"]")]  // 数组下标即 ID，非字符串不占下标
+        [InlineData(".json", "[\"<blank>\", \"你\", 7, \"好\"]")]              // 数组下标即 ID，非字符串也占下标
         public void EachVocabularyFormatDecodes(string extension, string content)
         {
             string path = Path.Combine(Path.GetTempPath(), $"tokens-{Guid.NewGuid():N}{extension}");

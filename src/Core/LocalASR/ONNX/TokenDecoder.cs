@@ -120,15 +120,15 @@ namespace selnetor.Core.LocalASR.ONNX
                 {
                     // 数组格式：索引即 token ID
                     int index = 0;
-                    // Non-string elements are skipped without advancing the index, so later tokens
-                    // shift down to fill the gap.
+                    // Non-string elements are skipped but still use up their index, so later
+                    // tokens keep their positions.
                     foreach (var element in root.EnumerateArray())
                     {
                         if (element.ValueKind == System.Text.Json.JsonValueKind.String)
                         {
                             _tokenMap[index] = element.GetString()!;
-                            index++;
                         }
+                        index++;
                     }
                 }
 
