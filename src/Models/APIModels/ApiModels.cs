@@ -260,6 +260,11 @@ public string? Username
 }
 
     /// <summary>
+    /// Json.NET writes Username only when an override is set, so the fallback is not read back as one.
+    /// </summary>
+    public bool ShouldSerializeUsername() => _username != null;
+
+    /// <summary>
     /// 个人简介
     /// </summary>
     [JsonProperty("bio")]
