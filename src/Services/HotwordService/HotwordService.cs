@@ -46,8 +46,8 @@ namespace selnetor.Services.HotwordService
                 var hotwords = await GetHotwordListAsync();
                 lock (_cacheLock)
                 {
-                    // GetHotwordListAsync has already stored this list in the cache; it is
-                    // assigned again here under the lock.
+                    // GetHotwordListAsync has already stored a copy of this list in the cache;
+                    // this list is assigned here under the lock.
                     _cachedHotwords = hotwords ?? new List<Hotword>();
                 }
                 _logger.LogInfo($"热词预加载完成，共 {_cachedHotwords.Count} 个");
@@ -198,15 +198,14 @@ namespace selnetor.Services.HotwordService
 
                 if (response.Success)
                 {
-                    // A null Data counts as an empty list. The same list instance goes into the
-                    // cache and to the caller, so changes to the returned list show up in the
-                    // cache.
+                    // A null Data counts as an empty list. The cache keeps its own copy, so the
+                    // caller's list is not changed by later cache edits, nor the cache by the caller.
                     var hotwords = response.Data ?? new List<Hotword>();
                     _logger.LogInfo($"获取热词列表成功，共 {hotwords.Count} 个热词");
                     // 更新缓存
                     lock (_cacheLock)
                     {
-                        _cachedHotwords = hotwords;
+                        _cachedHotwords = new List<Hotword>(hotwords);
                     }
                     return hotwords;
                 }
