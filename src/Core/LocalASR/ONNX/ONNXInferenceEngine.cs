@@ -172,6 +172,9 @@ namespace selnetor.Core.LocalASR.ONNX
                         $"3. 平台架构不匹配\n\n" +
                         $"详细错误: {ex1.Message}", ex1);
                 }
+                // The session copies its options when it is created, so they are released when
+                // this load ends, whether it succeeds or fails.
+                using var sessionOptionsScope = sessionOptions;
 
                 // 尝试设置优化选项（如果失败则使用默认值）
                 try
@@ -202,8 +205,8 @@ namespace selnetor.Core.LocalASR.ONNX
 
                 // 创建推理会话
                 _logger.LogInfo("[ONNX] 正在创建推理会话...");
-                // Only after this succeeds is _session set; a failure here leaves any earlier
-                // session in place until the catch below disposes it.
+                // A session from an earlier load is released before the new one replaces it.
+                _session?.Dispose();
                 _session = new InferenceSession(modelPath, sessionOptions);
 
                 _logger.LogInfo("[ONNX] 模型加载成功");
