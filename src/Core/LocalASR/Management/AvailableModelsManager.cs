@@ -41,7 +41,7 @@ namespace selnetor.Core.LocalASR.Management
         {
             if (_cachedConfig != null)
             {
-                return _cachedConfig.Models;
+                return _cachedConfig.Models ?? new List<AvailableModel>();
             }
 
             var configPath = FindConfigFile();
