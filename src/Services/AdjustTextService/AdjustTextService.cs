@@ -87,7 +87,9 @@ namespace selnetor.Services.AdjustTextService
                     {
                         OriginalText = text,
                         AdjustedText = adjustedText,
-                        Success = true
+                        Success = true,
+                        Confidence = response.Data.Confidence,
+                        Suggestions = response.Data.Suggestions
                     };
                 }
                 else
