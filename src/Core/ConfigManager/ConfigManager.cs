@@ -298,8 +298,8 @@ namespace selnetor.Core.ConfigManager
 
         /// <summary>
         /// Lazy in its default thread-safe mode builds the instance once, even under concurrent
-        /// first access. An exception thrown by the constructor, such as an unwritable base
-        /// directory, is cached and rethrown on every later access to Shared.
+        /// first access. An exception thrown by the constructor would be cached and rethrown on
+        /// every later access to Shared.
         /// </summary>
         private static readonly Lazy<ConfigManager> _instance =
             new Lazy<ConfigManager>(() => new ConfigManager());
@@ -351,7 +351,16 @@ namespace selnetor.Core.ConfigManager
             _settings = new Dictionary<string, object>();
 
             // 确保配置目录存在
-            Directory.CreateDirectory(Path.GetDirectoryName(_configPath));
+            try
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(_configPath));
+            }
+            catch (Exception ex)
+            {
+                // A write-protected base directory still reads an existing file; saves then fail
+                // and are only logged.
+                _logger.LogError($"创建配置目录失败: {ex.Message}");
+            }
 
             // 加载配置
             LoadSettings();
@@ -591,10 +600,12 @@ namespace selnetor.Core.ConfigManager
         {
             try
             {
-                // This method takes no lock of its own. It serializes _settings as it stands when
-                // called.
-                var jsonContent = JsonConvert.SerializeObject(_settings, Formatting.Indented);
-                File.WriteAllText(_configPath, jsonContent, Encoding.UTF8);
+                // The lock is reentrant, so the setters that call this while holding it go on.
+                lock (_lock)
+                {
+                    var jsonContent = JsonConvert.SerializeObject(_settings, Formatting.Indented);
+                    File.WriteAllText(_configPath, jsonContent, Encoding.UTF8);
+                }
                 _logger.LogDebug("配置保存成功");
             }
             catch (Exception ex)
