@@ -126,11 +126,11 @@ namespace selnetor.Core
 
                 // The body is parsed whatever the status code, so a non-success reply reaches the
                 // caller through the APIResponse fields, or as a ParsingError when it is not JSON.
-                // An empty body can yield null despite the non-null assertion.
+                // An empty body yields null, which is reported as a ParsingError too.
                 APIResponse<TResponse>? apiResponse = JsonConvert.DeserializeObject<APIResponse<TResponse>>(responseJson!);
                 _logger?.LogInfo($"[Debug][APIClient][{debugTraceId}] 反序列化完成, apiResponseNull={apiResponse == null}, code={apiResponse?.Code.ToString() ?? "null"}, message='{apiResponse?.Message}', dataType={(apiResponse == null || apiResponse.Data == null ? "null" : apiResponse.Data.GetType().FullName)}");
 
-                return apiResponse!;
+                return apiResponse ?? throw new JsonException("响应内容为空");
             }
             catch (TaskCanceledException ex) when (ex.InnerException is TimeoutException)
             {
@@ -214,7 +214,7 @@ namespace selnetor.Core
                     string responseJson = await response.Content.ReadAsStringAsync();
                     
                     _logger?.LogInfo($"API响应: POST {url}\n状态码: {response.StatusCode}\n响应数据: {responseJson}");
-                    return JsonConvert.DeserializeObject<APIResponse<TResponse>>(responseJson)!;
+                    return JsonConvert.DeserializeObject<APIResponse<TResponse>>(responseJson) ?? throw new JsonException("响应内容为空");
                 }
             }
             catch (TaskCanceledException ex) when (ex.InnerException is TimeoutException)
