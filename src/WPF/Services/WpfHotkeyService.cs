@@ -861,7 +861,7 @@ namespace Selnetor.WPF.Services
                         model = "16k_zh_en_2.0";
                     }
                     
-                    var hotwordConfig = new TencentASRConfig
+                    var asrConfig = new TencentASRConfig
                     {
                         AppId = _configManager.GetTencentCloudAppId(),
                         SecretId = _configManager.GetTencentCloudSecretId(),
@@ -870,7 +870,7 @@ namespace Selnetor.WPF.Services
                     };
 
                     // 初始化实时识别管理器
-                    RealtimeRecognitionManager.Shared.Initialize(hotwordConfig);
+                    RealtimeRecognitionManager.Shared.Initialize(asrConfig);
                     
                     // 开始实时识别
                     await RealtimeRecognitionManager.Shared.StartRealtimeRecognitionAsync();
