@@ -817,8 +817,7 @@ namespace Selnetor.WPF.Views
                 
                 // 清理可能残留的动画和变换
                 WaveformCanvas.BeginAnimation(RenderTransformProperty, null);
-                var newTransform = new TranslateTransform(0, 0);
-                WaveformCanvas.RenderTransform = newTransform;
+                WaveformCanvas.RenderTransform = new TranslateTransform(0, 0);
                 
                 WaveformCanvas.Visibility = Visibility.Visible;
                 LoadingGrid.Visibility = Visibility.Collapsed; // 隐藏加载圈
@@ -857,8 +856,7 @@ namespace Selnetor.WPF.Views
                 
                 // 清理可能残留的动画和变换
                 WaveformCanvas.BeginAnimation(RenderTransformProperty, null);
-                var newTransform = new TranslateTransform(0, 0);
-                WaveformCanvas.RenderTransform = newTransform;
+                WaveformCanvas.RenderTransform = new TranslateTransform(0, 0);
 
                 WaveformCanvas.Visibility = Visibility.Visible;
                 LoadingGrid.Visibility = Visibility.Collapsed; // 隐藏加载圈

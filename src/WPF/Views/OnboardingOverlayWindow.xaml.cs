@@ -91,8 +91,7 @@ namespace Selnetor.WPF.Views
             try
             {
                 // 更新全屏矩形大小
-                var fullScreenRect = new Rect(0, 0, this.ActualWidth, this.ActualHeight);
-                FullScreenRect.Rect = fullScreenRect;
+                FullScreenRect.Rect = new Rect(0, 0, this.ActualWidth, this.ActualHeight);
             }
             catch (Exception ex)
             {
