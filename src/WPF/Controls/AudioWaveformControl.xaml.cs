@@ -198,7 +198,7 @@ namespace Selnetor.WPF.Controls
             if (_isAnimating || _animationTimer == null) return;
 
             _isAnimating = true;
-            _animationTimer!.Start();
+            _animationTimer.Start();
             AnimateBars();
         }
 
