@@ -761,11 +761,11 @@ namespace selnetor.Core.ConfigManager
             manager.SetValue("/selnetor/ai_assistant/mock_mode", AIAssistantMockMode ? "true" : "false");
 
             // 本地ASR设置
-            manager.SetValue("/selnetor/local_asr/enabled", (object)UseLocalASR);
+            manager.SetValue("/selnetor/local_asr/enabled", UseLocalASR);
             manager.SetValue("/selnetor/local_asr/model_id", LocalModelId);
 
             // 界面设置
-            manager.SetValue("/selnetor/ui/minimize_to_tray", (object)MinimizeToTray);
+            manager.SetValue("/selnetor/ui/minimize_to_tray", MinimizeToTray);
         }
 
         /// <summary>
