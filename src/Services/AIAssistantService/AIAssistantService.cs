@@ -145,10 +145,9 @@ namespace selnetor.Services.AIAssistantService
                 
                 if (overOver.HasValue)
                 {
-                    var overOverValue = overOver.Value;
                     // bool.ToString gives "True"/"False", lowercased to "true"/"false"; a null
                     // overOver omits the key instead of sending false.
-                    var overOverStr = overOverValue.ToString().ToLower();
+                    var overOverStr = overOver.Value.ToString().ToLower();
                     formData["over_over"] = overOverStr;
                     _logger.LogInfo($"[AIAssistant] ✅ 添加 over_over 参数: {overOverStr}");
                 }
