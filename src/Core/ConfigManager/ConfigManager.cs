@@ -1144,7 +1144,7 @@ namespace selnetor.Core.ConfigManager
 
         #endregion 配置导出导入方法
 
-        #region Missing Wrapper Methods for Compatibility
+        #region Wrapper Methods for Compatibility
 
         // 兼容方法：ExportConfig -> ExportSettings
         public string ExportConfig()
@@ -1242,6 +1242,6 @@ namespace selnetor.Core.ConfigManager
             SetString(SettingsKeys.TencentCloud.SECRET_KEY, secretKey);
         }
 
-        #endregion Missing Wrapper Methods for Compatibility
+        #endregion Wrapper Methods for Compatibility
     }
 }

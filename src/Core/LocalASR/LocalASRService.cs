@@ -82,7 +82,7 @@ namespace selnetor.Core.LocalASR
         }
         
         /// <summary>
-        /// 预加载模型（V2 核心方法）
+        /// 预加载模型
         /// 在后台线程中预加载 ASR 模型，避免录音时等待加载
         /// </summary>
         public void PreloadModel()
@@ -137,7 +137,7 @@ namespace selnetor.Core.LocalASR
         }
 
         /// <summary>
-        /// 卸载模型（V2 核心方法）
+        /// 卸载模型
         /// 立即释放内存
         /// </summary>
         public void UnloadModel()

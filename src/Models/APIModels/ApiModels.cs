@@ -60,7 +60,7 @@ public class VerifyCodeLoginRequest
 
 
 /// <summary>
-/// 新的登录响应模型，匹配服务器返回的格式
+/// 登录响应模型，匹配服务器返回的格式
 /// </summary>
 public class LoginResponse
 {
