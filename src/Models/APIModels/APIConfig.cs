@@ -13,7 +13,7 @@ public static class APIConfig{
     /// <summary>
     /// API基础URL，带结尾斜杠
     /// </summary>
-    public static string BaseURLWithVersion => $"{BaseURL}/";
+    public static string BaseURLWithSlash => $"{BaseURL}/";
     
     /// <summary>
     /// API接口端点
@@ -23,97 +23,97 @@ public static class APIConfig{
         /// <summary>
         /// 登录接口
         /// </summary>
-        public static readonly string Login = $"{BaseURLWithVersion}auth/login";
+        public static readonly string Login = $"{BaseURLWithSlash}auth/login";
         
         /// <summary>
         /// 注册接口
         /// </summary>
-        public static readonly string Register = $"{BaseURLWithVersion}auth/register";
+        public static readonly string Register = $"{BaseURLWithSlash}auth/register";
         
         /// <summary>
         /// 用户信息接口
         /// </summary>
-        public static readonly string Profile = $"{BaseURLWithVersion}user/profile";
+        public static readonly string Profile = $"{BaseURLWithSlash}user/profile";
 
         /// <summary>
         /// 发送验证码接口
         /// </summary>
-        public static readonly string SendVerificationCode = $"{BaseURLWithVersion}auth/sms/code";
+        public static readonly string SendVerificationCode = $"{BaseURLWithSlash}auth/sms/code";
         
         /// <summary>
         /// 验证码登录接口
         /// </summary>
-        public static readonly string VerifyCodeLogin = $"{BaseURLWithVersion}auth/login/sms";
+        public static readonly string VerifyCodeLogin = $"{BaseURLWithSlash}auth/login/sms";
 
         /// <summary>
         /// 获取用户信息
         /// </summary>
-        public static readonly string MeV2 = $"{BaseURLWithVersion}auth/mev2";
+        public static readonly string MeV2 = $"{BaseURLWithSlash}auth/mev2";
         
         /// <summary>
         /// 语音识别接口
         /// </summary>
-        public static readonly string SpeechToText = $"{BaseURLWithVersion}speech/transcribe";
+        public static readonly string SpeechToText = $"{BaseURLWithSlash}speech/transcribe";
         
         /// <summary>
         /// 文字转语音接口
         /// </summary>
-        public static readonly string TextToSpeech = $"{BaseURLWithVersion}speech/synthesize";
+        public static readonly string TextToSpeech = $"{BaseURLWithSlash}speech/synthesize";
 
         /// <summary>
         /// 语音识别接口
         /// </summary>
-        public static readonly string QASRRecognize = $"{BaseURLWithVersion}qasr/recognize";
+        public static readonly string QASRRecognize = $"{BaseURLWithSlash}qasr/recognize";
 
-        public static readonly string QASRRecognizeAssistant = $"{BaseURLWithVersion}qasr/recognize_assistant";
+        public static readonly string QASRRecognizeAssistant = $"{BaseURLWithSlash}qasr/recognize_assistant";
 
           /// <summary>
           /// 更新记录
           /// </summary>
-        public static readonly string QASRUpdateRecord = $"{BaseURLWithVersion}qasr/recognize/update";
+        public static readonly string QASRUpdateRecord = $"{BaseURLWithSlash}qasr/recognize/update";
 
         /// <summary>
         /// 文本纠错接口
         /// </summary>
-        public static readonly string AdjustText = $"{BaseURLWithVersion}qasr/adjust";
+        public static readonly string AdjustText = $"{BaseURLWithSlash}qasr/adjust";
         
         /// <summary>
         /// 文本改写接口
         /// </summary>
-        public static readonly string RewriteText = $"{BaseURLWithVersion}qasr/rewrite";
+        public static readonly string RewriteText = $"{BaseURLWithSlash}qasr/rewrite";
         
         /// <summary>
         /// 获取文本纠错词组接口
         /// </summary>
-        public static readonly string TextCorrectionGroups = $"{BaseURLWithVersion}textcorrection/groups";
+        public static readonly string TextCorrectionGroups = $"{BaseURLWithSlash}textcorrection/groups";
         // Qasr
-        public static readonly string AddHotword = $"{BaseURLWithVersion}qasr/hotword";
+        public static readonly string AddHotword = $"{BaseURLWithSlash}qasr/hotword";
 
         /// <summary>
         /// 删除热词
         /// </summary>
-        public static readonly string DeleteHotword = $"{BaseURLWithVersion}qasr/hotword";
+        public static readonly string DeleteHotword = $"{BaseURLWithSlash}qasr/hotword";
 
         /// <summary>
         /// 获取热词列表
         /// </summary>
-        public static readonly string HotwordList = $"{BaseURLWithVersion}qasr/hotwordlist";
+        public static readonly string HotwordList = $"{BaseURLWithSlash}qasr/hotwordlist";
 
         /// <summary>
         /// 设置接口
         /// </summary>
-        public static readonly string Settings = $"{BaseURLWithVersion}settings";
+        public static readonly string Settings = $"{BaseURLWithSlash}settings";
 
        #region 反馈与应用
         /// <summary>
         /// 提交反馈接口
         /// </summary>
-        public static readonly string Feedback = $"{BaseURLWithVersion}feedback";
+        public static readonly string Feedback = $"{BaseURLWithSlash}feedback";
         
         /// <summary>
         /// 检查更新接口
         /// </summary>
-        public static readonly string CheckUpdate = $"{BaseURLWithVersion}app/check";
+        public static readonly string CheckUpdate = $"{BaseURLWithSlash}app/check";
         #endregion
     }
     
