@@ -48,7 +48,7 @@ namespace selnetor.Core.AudioManager
                 {
                     _logger.LogWarning($"音效文件不存在: {filePath}");
                     // 文件缺失时尝试将嵌入资源写入临时文件并播放
-                    var embeddedStream = GetEmbeddedBerWavStream();
+                    var embeddedStream = GetEmbeddedBerMovStream();
                     if (embeddedStream != null)
                     {
                         _logger.LogInfo("尝试播放嵌入音效资源作为回退（文件缺失）");
@@ -99,7 +99,7 @@ namespace selnetor.Core.AudioManager
                 _logger.LogError($"播放音效失败: {ex.Message}");
                 waveStream?.Dispose();
                 // 兜底：尝试嵌入音效资源播放
-                var embeddedStream = GetEmbeddedBerWavStream();
+                var embeddedStream = GetEmbeddedBerMovStream();
                 if (embeddedStream != null)
                 {
                     _logger.LogInfo("尝试播放嵌入音效资源作为回退");
@@ -187,7 +187,7 @@ namespace selnetor.Core.AudioManager
             }
 
             // 文件不存在时回退到嵌入资源
-            var embeddedStream = GetEmbeddedBerWavStream();
+            var embeddedStream = GetEmbeddedBerMovStream();
             if (embeddedStream != null)
             {
                 PlaySoundEffectFromStream(embeddedStream);
@@ -220,7 +220,7 @@ namespace selnetor.Core.AudioManager
             }
 
             // 文件不存在时回退到嵌入资源
-            var embeddedStream = GetEmbeddedBerWavStream();
+            var embeddedStream = GetEmbeddedBerMovStream();
             if (embeddedStream != null)
             {
                 PlaySoundEffectFromStream(embeddedStream);
@@ -286,7 +286,7 @@ namespace selnetor.Core.AudioManager
             }
             
             // 文件不存在时回退到嵌入资源
-            var embeddedStream = GetEmbeddedBerWavStream();
+            var embeddedStream = GetEmbeddedBerMovStream();
             if (embeddedStream != null)
             {
                 PlaySoundEffectFromStream(embeddedStream);
@@ -446,7 +446,7 @@ namespace selnetor.Core.AudioManager
         /// 从嵌入程序集资源获取 ber.mov 音效的 Stream
         /// </summary>
         /// <returns>ber.mov 音效资源流，如果不存在则返回 null</returns>
-        private Stream? GetEmbeddedBerWavStream()
+        private Stream? GetEmbeddedBerMovStream()
         {
             try
             {
