@@ -496,10 +496,9 @@ namespace selnetor.Core.AudioManager
                 };
 
                 // 写入 16-bit PCM WAV
-                var sampleProvider = offset;
                 // 200 ms at 44100 Hz mono gives 8820 samples, or 17640 data bytes at 16 bits. A
                 // gain of 0.2 peaks near 6553.
-                WaveFileWriter.CreateWaveFile16(audioFilePath, sampleProvider);
+                WaveFileWriter.CreateWaveFile16(audioFilePath, offset);
                 _logger.LogInfo($"已生成回退哔声 WAV: {audioFilePath}");
             }
             catch (Exception ex)
@@ -533,9 +532,8 @@ namespace selnetor.Core.AudioManager
                     Take = beepDuration
                 };
 
-                var sampleProvider = offset;
                 // Outputs 32-bit IEEE float, which WaveOutEvent plays directly.
-                var waveProvider = new SampleToWaveProvider(sampleProvider);
+                var waveProvider = new SampleToWaveProvider(offset);
 
                 waveOut = new WaveOutEvent();
                 waveOut.Init(waveProvider);
