@@ -232,7 +232,7 @@ namespace selnetor.Core.AudioManager
         }
 
         /// <summary>
-        /// 播放识别开始录音提示音（新规范别名）
+        /// 播放识别开始录音提示音（别名）
         /// </summary>
         public void PlayRecognitionStartSound()
         {
@@ -241,7 +241,7 @@ namespace selnetor.Core.AudioManager
         }
 
         /// <summary>
-        /// 播放开始录音提示音（新版接口）
+        /// 播放开始录音提示音
         /// </summary>
         public void PlayStartSound()
         {
@@ -249,7 +249,7 @@ namespace selnetor.Core.AudioManager
             PlayRecognitionStartSound();
         }
         /// <summary>
-        /// 播放停止录音提示音（新规范别名）
+        /// 播放停止录音提示音（别名）
         /// </summary>
         public void PlayStopSound()
         {
@@ -332,7 +332,7 @@ namespace selnetor.Core.AudioManager
                 // catch returns null.
                 string appRoot = Path.GetDirectoryName(assemblyLocation)!;
 
-                // 优先查找 .mov 文件（项目现有格式）- 新规范路径
+                // 优先查找 .mov 文件（项目现有格式）
                 string movPath = Path.Combine(appRoot, "Resources", "Sounds", "ber.mov");
                 // 回退到旧路径
                 if (!File.Exists(movPath))
@@ -366,7 +366,7 @@ namespace selnetor.Core.AudioManager
                 var assemblyLocation = Assembly.GetExecutingAssembly().Location;
                 string appRoot = Path.GetDirectoryName(assemblyLocation)!;
 
-                // 优先查找 .mov 文件（项目现有格式，保持兼容性）- 新规范路径
+                // 优先查找 .mov 文件（项目现有格式，保持兼容性）
                 string movPath = Path.Combine(appRoot, "Resources", "Sounds", "ber.mov");
                 // 回退到旧路径
                 if (!File.Exists(movPath))
