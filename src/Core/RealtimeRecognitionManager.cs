@@ -183,9 +183,7 @@ namespace selnetor.Core
 
                 // The recognized text is not returned here; it arrives through the final-result
                 // and completion events.
-                var result = await _realtimeService.StopRealtimeRecognitionAsync();
-                
-                return result;
+                return await _realtimeService.StopRealtimeRecognitionAsync();
             }
             catch (Exception ex)
             {
