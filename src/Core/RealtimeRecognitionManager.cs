@@ -383,7 +383,7 @@ namespace selnetor.Core
 
         #endregion
 
-        #region 文本处理，
+        #region 文本处理
 
         /// <summary>
         /// 调整实时识别文本并输入
