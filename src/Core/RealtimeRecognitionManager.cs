@@ -183,9 +183,7 @@ namespace selnetor.Core
 
                 // The recognized text is not returned here; it arrives through the final-result
                 // and completion events.
-                var result = await _realtimeService.StopRealtimeRecognitionAsync();
-                
-                return result;
+                return await _realtimeService.StopRealtimeRecognitionAsync();
             }
             catch (Exception ex)
             {
@@ -385,7 +383,7 @@ namespace selnetor.Core
 
         #endregion
 
-        #region 文本处理，
+        #region 文本处理
 
         /// <summary>
         /// 调整实时识别文本并输入

@@ -48,7 +48,7 @@ namespace selnetor.Core.AudioManager
                 {
                     _logger.LogWarning($"音效文件不存在: {filePath}");
                     // 文件缺失时尝试将嵌入资源写入临时文件并播放
-                    var embeddedStream = GetEmbeddedBerWavStream();
+                    var embeddedStream = GetEmbeddedBerMovStream();
                     if (embeddedStream != null)
                     {
                         _logger.LogInfo("尝试播放嵌入音效资源作为回退（文件缺失）");
@@ -99,7 +99,7 @@ namespace selnetor.Core.AudioManager
                 _logger.LogError($"播放音效失败: {ex.Message}");
                 waveStream?.Dispose();
                 // 兜底：尝试嵌入音效资源播放
-                var embeddedStream = GetEmbeddedBerWavStream();
+                var embeddedStream = GetEmbeddedBerMovStream();
                 if (embeddedStream != null)
                 {
                     _logger.LogInfo("尝试播放嵌入音效资源作为回退");
@@ -187,7 +187,7 @@ namespace selnetor.Core.AudioManager
             }
 
             // 文件不存在时回退到嵌入资源
-            var embeddedStream = GetEmbeddedBerWavStream();
+            var embeddedStream = GetEmbeddedBerMovStream();
             if (embeddedStream != null)
             {
                 PlaySoundEffectFromStream(embeddedStream);
@@ -220,7 +220,7 @@ namespace selnetor.Core.AudioManager
             }
 
             // 文件不存在时回退到嵌入资源
-            var embeddedStream = GetEmbeddedBerWavStream();
+            var embeddedStream = GetEmbeddedBerMovStream();
             if (embeddedStream != null)
             {
                 PlaySoundEffectFromStream(embeddedStream);
@@ -232,7 +232,7 @@ namespace selnetor.Core.AudioManager
         }
 
         /// <summary>
-        /// 播放识别开始录音提示音（新规范别名）
+        /// 播放识别开始录音提示音（别名）
         /// </summary>
         public void PlayRecognitionStartSound()
         {
@@ -241,7 +241,7 @@ namespace selnetor.Core.AudioManager
         }
 
         /// <summary>
-        /// 播放开始录音提示音（新版接口）
+        /// 播放开始录音提示音
         /// </summary>
         public void PlayStartSound()
         {
@@ -249,7 +249,7 @@ namespace selnetor.Core.AudioManager
             PlayRecognitionStartSound();
         }
         /// <summary>
-        /// 播放停止录音提示音（新规范别名）
+        /// 播放停止录音提示音（别名）
         /// </summary>
         public void PlayStopSound()
         {
@@ -286,7 +286,7 @@ namespace selnetor.Core.AudioManager
             }
             
             // 文件不存在时回退到嵌入资源
-            var embeddedStream = GetEmbeddedBerWavStream();
+            var embeddedStream = GetEmbeddedBerMovStream();
             if (embeddedStream != null)
             {
                 PlaySoundEffectFromStream(embeddedStream);
@@ -332,7 +332,7 @@ namespace selnetor.Core.AudioManager
                 // catch returns null.
                 string appRoot = Path.GetDirectoryName(assemblyLocation)!;
 
-                // 优先查找 .mov 文件（项目现有格式）- 新规范路径
+                // 优先查找 .mov 文件（项目现有格式）
                 string movPath = Path.Combine(appRoot, "Resources", "Sounds", "ber.mov");
                 // 回退到旧路径
                 if (!File.Exists(movPath))
@@ -366,7 +366,7 @@ namespace selnetor.Core.AudioManager
                 var assemblyLocation = Assembly.GetExecutingAssembly().Location;
                 string appRoot = Path.GetDirectoryName(assemblyLocation)!;
 
-                // 优先查找 .mov 文件（项目现有格式，保持兼容性）- 新规范路径
+                // 优先查找 .mov 文件（项目现有格式，保持兼容性）
                 string movPath = Path.Combine(appRoot, "Resources", "Sounds", "ber.mov");
                 // 回退到旧路径
                 if (!File.Exists(movPath))
@@ -446,7 +446,7 @@ namespace selnetor.Core.AudioManager
         /// 从嵌入程序集资源获取 ber.mov 音效的 Stream
         /// </summary>
         /// <returns>ber.mov 音效资源流，如果不存在则返回 null</returns>
-        private Stream? GetEmbeddedBerWavStream()
+        private Stream? GetEmbeddedBerMovStream()
         {
             try
             {
@@ -496,10 +496,9 @@ namespace selnetor.Core.AudioManager
                 };
 
                 // 写入 16-bit PCM WAV
-                var sampleProvider = offset;
                 // 200 ms at 44100 Hz mono gives 8820 samples, or 17640 data bytes at 16 bits. A
                 // gain of 0.2 peaks near 6553.
-                WaveFileWriter.CreateWaveFile16(audioFilePath, sampleProvider);
+                WaveFileWriter.CreateWaveFile16(audioFilePath, offset);
                 _logger.LogInfo($"已生成回退哔声 WAV: {audioFilePath}");
             }
             catch (Exception ex)
@@ -533,9 +532,8 @@ namespace selnetor.Core.AudioManager
                     Take = beepDuration
                 };
 
-                var sampleProvider = offset;
                 // Outputs 32-bit IEEE float, which WaveOutEvent plays directly.
-                var waveProvider = new SampleToWaveProvider(sampleProvider);
+                var waveProvider = new SampleToWaveProvider(offset);
 
                 waveOut = new WaveOutEvent();
                 waveOut.Init(waveProvider);
